@@ -1,0 +1,32 @@
+using System.IO;
+
+namespace IPod {
+	internal class GenericRecord : TrackDbRecord {
+		byte[] _data;
+
+		public GenericRecord (bool isbe) : base (isbe)
+		{}
+
+		public override void Read (DatabaseRecord db, BinaryReader reader)
+		{
+			base.Read (db, reader);
+			_data = ReadRecordBytes (reader, TotalSize - 12);
+		}
+
+		static byte[] ReadRecordBytes (BinaryReader reader, int count)
+		{
+			Stream stream = reader.BaseStream;
+			if (stream.CanSeek && count > stream.Length - stream.Position)
+				throw new InvalidDataException ("Record size exceeds the database length");
+			return reader.ReadBytes (count);
+		}
+
+		public override void Save (DatabaseRecord db, BinaryWriter writer)
+		{
+			WriteName (writer);
+			writer.Write (HeaderSize);
+			writer.Write (TotalSize);
+			writer.Write (_data);
+		}
+	}
+}

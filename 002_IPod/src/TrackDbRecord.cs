@@ -1,0 +1,25 @@
+using System.IO;
+
+namespace IPod {
+	internal abstract class TrackDbRecord : Record {
+		public TrackDbRecord (bool isbe) : base (isbe) { } 
+		public virtual void Read (DatabaseRecord db, BinaryReader reader)
+		{
+			ReadHeader (reader);
+		}
+
+		// Only for DetailRecords
+		protected void SaveChild (DatabaseRecord db, TrackDbRecord record, out byte[] data, out int length)
+		{
+			MemoryStream ms = new MemoryStream ();
+			BinaryWriter writer = new EndianBinaryWriter (ms, IsBE);
+			record.Save (db, writer);
+			writer.Flush ();
+			length = (int) ms.Length;
+			data = ms.GetBuffer ();
+			writer.Close ();
+		}
+
+		public abstract void Save (DatabaseRecord db, BinaryWriter writer);
+	}
+}
