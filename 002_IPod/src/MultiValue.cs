@@ -8,7 +8,6 @@ using System.Xml.Schema;
 using System.Windows.Forms;
 using System.Management;
 using iTunesLib;
-using JCControl.SQLiteCe;
 using ICSharpCode.SharpZipLib.Zip;
 using Outlook = Microsoft.Office.Interop.Outlook;
 

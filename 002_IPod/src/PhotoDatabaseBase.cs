@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using JcControl;
-using JcControl.Drawing;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using IPod.IThmbSupport;

@@ -9,7 +9,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Drawing.Imaging;
 using IPod.IThmbSupport;
-using JcControl.Config;
 
 namespace IPod
 {

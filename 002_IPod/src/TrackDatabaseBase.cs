@@ -856,7 +856,7 @@ namespace IPod
 				{
 					result.Podcasts++;
 				}
-				else if (track.Type == MediaType.Movie)
+				else if (track.Type == MediaType.Movie || track.Type == MediaType.Video)
 				{
 					result.Movies++;
 				}

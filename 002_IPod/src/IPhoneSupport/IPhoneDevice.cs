@@ -744,7 +744,7 @@ namespace IPod.IPhoneSupport
                 switch (d["st_ifmt"])
                 {
                     case "S_IFDIR":
-                        type = FileType.Dir;
+                        type = FileType.Folder;
                         size = 0ul;
                         break;
                     case "S_IFLNK":
@@ -777,7 +777,7 @@ namespace IPod.IPhoneSupport
 			FileType type;
 			ulong size;
 			GetFileInfo(path, out size, out type);
-			return (type == FileType.Dir || type == FileType.Link);
+			return (type == FileType.Folder || type == FileType.Link);
 		}
 
 		/// <summary>

@@ -260,7 +260,7 @@ namespace IPod.iPodSupport
 			{
 				FileInfo file = new FileInfo();
 				file.FullPath = path;
-				file.Type = FileType.Dir;
+				file.Type = FileType.Folder;
 				return file;
 			}
 			else if (File.Exists(path))
@@ -286,7 +286,14 @@ namespace IPod.iPodSupport
 
 		public override List<FileInfo> GetFileInfos(string path)
 		{
-			throw new Exception("The method or operation is not implemented.");
+			List<FileInfo> list = new List<FileInfo>();
+			foreach (string entry in Directory.GetFileSystemEntries(path))
+			{
+				FileInfo fi = GetFileInfo(entry);
+				fi.Name = Path.GetFileName(entry);
+				list.Add(fi);
+			}
+			return list;
 		}
 
 		public override void DeleteDirectory(string path)
@@ -327,7 +334,13 @@ namespace IPod.iPodSupport
 
 		public override string GetRootPath(DiskMode mode, string dir)
 		{
-			throw new Exception("The method or operation is not implemented.");
+			if (mode == DiskMode.Advanced)
+				return _mountPoint;
+
+			string path = Path.Combine(_mountPoint, dir);
+			if (!Directory.Exists(path))
+				CreateDirectory(path);
+			return path;
 		}
 
 		public override void TakeSnapshot(string parentDir, string snapshotName, bool includeContacts, bool includeMessages)
