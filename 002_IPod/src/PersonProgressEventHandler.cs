@@ -1,0 +1,4 @@
+namespace IPod
+{
+    public delegate void PersonProgressEventHandler(object sender, PersonProgressEventArgs e);
+}
