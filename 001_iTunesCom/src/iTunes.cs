@@ -86,6 +86,19 @@ namespace iTunesCom
         private Dictionary<int, List<UserPlaylist>> _userPlaylistMap;
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="iTunes"/> class.
+        /// </summary>
+        public iTunes()
+        {
+            _app = new iTunesAppClass();
+            _app.OnCOMCallsDisabledEvent += _app_OnCOMCallsDisabledEvent;
+            _app.OnCOMCallsEnabledEvent += _app_OnCOMCallsEnabledEvent;
+            _libraryPlaylist = Playlist.Create(_app.LibraryPlaylist, this) as LibraryPlaylist;
+            _playlists = PlaylistCollection.Create(_app.LibrarySource.Playlists, this);
+            _tracks = TrackCollection.Create(_app.LibraryPlaylist.Tracks, this);
+        }
+
+        /// <summary>
         /// The detect.
         /// </summary>
         /// <returns>
