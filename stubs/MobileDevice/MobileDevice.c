@@ -255,10 +255,6 @@ void *AMDeviceCopyValue(am_device *dev, unsigned int unknown, cfstring *name)
         return make_string(dev->activation);
     if (strcmp(name->chars, "ProductVersion") == 0)
         return make_string(dev->version);
-    if (strcmp(name->chars, "ProductType") == 0)
-        return make_string(dev->model);
-    if (strcmp(name->chars, "SerialNumber") == 0 || strcmp(name->chars, "UniqueDeviceID") == 0)
-        return make_string(dev->serial);
     return NULL;
 }
 
