@@ -34,7 +34,7 @@ namespace IPod {
 			byte[] data = ReadRecordBytes (reader, TotalSize - 12);
 
 			Type = (DetailType) ToInt32 (data, 0);
-			if ((int) Type > 0x32 && Type != DetailType.Misc && Type != DetailType.LibraryIndex && Type != DetailType.LibraryIndex2 &&
+			if ((int) Type >= 0x32 && Type != DetailType.Misc && Type != DetailType.LibraryIndex && Type != DetailType.LibraryIndex2 &&
 					Type != DetailType.AlbumListArtist && Type != DetailType.AlbumListAlbum && 
 					Type != DetailType.AlbumListPodcastUrl && Type != DetailType.AlbumListTitle
 					|| (int) Type == 0x20) {
