@@ -74,14 +74,9 @@ namespace IPod
             }
 
             byte[] data;
-            using (Stream s = _device.OpenRead(LibraryPath))
+            using (BinaryReader reader = new BinaryReader(_device.OpenRead(LibraryPath)))
             {
-                data = new byte[s.Length];
-                int read = 0;
-                while (read < data.Length)
-                {
-                    read += s.Read(data, read, data.Length - read);
-                }
+                data = reader.ReadBytes((int)reader.BaseStream.Length);
             }
 
             int count = BitConverter.ToInt32(data, 20);
