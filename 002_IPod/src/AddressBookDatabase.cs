@@ -366,11 +366,11 @@ namespace IPod
             if ((!string.IsNullOrEmpty(_dir) && File.Exists(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PhoneNumberTemplatesPListFile))) || (string.IsNullOrEmpty(_dir) && !string.IsNullOrEmpty(d.PhoneNumberTemplatesPListPath)))
             {
                 if ((!string.IsNullOrEmpty(_dir) && File.Exists(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PhoneNumberTemplatesPListFile))
-                    && new FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PhoneNumberTemplatesPListFile)).Length > 0)
+                    && new System.IO.FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PhoneNumberTemplatesPListFile)).Length > 0)
                     ||
                     (string.IsNullOrEmpty(_dir) && d.JailBreak && _device.FileExists(d.PhoneNumberTemplatesPListPath) && _device.GetFileSize(d.PhoneNumberTemplatesPListPath) > 0)
                     ||
-                    (string.IsNullOrEmpty(_dir) && !d.JailBreak && File.Exists(d.PhoneNumberTemplatesPListPath) && new FileInfo(d.PhoneNumberTemplatesPListPath).Length > 0))
+                    (string.IsNullOrEmpty(_dir) && !d.JailBreak && File.Exists(d.PhoneNumberTemplatesPListPath) && new System.IO.FileInfo(d.PhoneNumberTemplatesPListPath).Length > 0))
                 {
                     // Each source is copied to a temp file and parsed from there, so the original
                     // file on the device or in the backup is never opened directly.
@@ -433,11 +433,11 @@ namespace IPod
                     if ((!string.IsNullOrEmpty(_dir) && File.Exists(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PeoplePickerPListFile))) || (string.IsNullOrEmpty(_dir) && !string.IsNullOrEmpty(PeoplePickerPListPath)))
                     {
                         if ((!string.IsNullOrEmpty(_dir) && File.Exists(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PeoplePickerPListFile))
-                            && new FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PeoplePickerPListFile)).Length > 0)
+                            && new System.IO.FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.PeoplePickerPListFile)).Length > 0)
                             ||
                             (string.IsNullOrEmpty(_dir) && d.JailBreak && _device.FileExists(PeoplePickerPListPath) && _device.GetFileSize(PeoplePickerPListPath) > 0)
                             ||
-                            (string.IsNullOrEmpty(_dir) && !d.JailBreak && File.Exists(PeoplePickerPListPath) && new FileInfo(PeoplePickerPListPath).Length > 0))
+                            (string.IsNullOrEmpty(_dir) && !d.JailBreak && File.Exists(PeoplePickerPListPath) && new System.IO.FileInfo(PeoplePickerPListPath).Length > 0))
                         {
                             string temp = Path.GetTempFileName();
 
@@ -474,11 +474,11 @@ namespace IPod
                 if ((!string.IsNullOrEmpty(_dir) && File.Exists(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.AddressBookDbFile))) || (string.IsNullOrEmpty(_dir) && !string.IsNullOrEmpty(AddressBookDbPath)))
                 {
                     // A zero-length database is treated like a missing one, and nothing is loaded.
-                    if ((!string.IsNullOrEmpty(_dir) && new FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.AddressBookDbFile)).Length > 0)
+                    if ((!string.IsNullOrEmpty(_dir) && new System.IO.FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.AddressBookDbFile)).Length > 0)
                         ||
                         (string.IsNullOrEmpty(_dir) && d.JailBreak && _device.GetFileSize(AddressBookDbPath) > 0)
                         ||
-                        (string.IsNullOrEmpty(_dir) && !d.JailBreak && new FileInfo(AddressBookDbPath).Length > 0))
+                        (string.IsNullOrEmpty(_dir) && !d.JailBreak && new System.IO.FileInfo(AddressBookDbPath).Length > 0))
                     {
                         // ROWID-to-Person map used to attach multi-values, group members and
                         // images. A duplicate ROWID would make Add throw.
@@ -690,11 +690,11 @@ namespace IPod
                                 || (string.IsNullOrEmpty(_dir) && !string.IsNullOrEmpty(AddressBookImagesDbPath)))
                             {
                                 if ((!string.IsNullOrEmpty(_dir)
-                                    && new FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.AddressBookImagesDbFile)).Length > 0)
+                                    && new System.IO.FileInfo(Path.Combine(_dir, IPhoneSupport.IPhoneDevice.AddressBookImagesDbFile)).Length > 0)
                                     ||
                                     (string.IsNullOrEmpty(_dir) && d.JailBreak && _device.GetFileSize(AddressBookImagesDbPath) > 0)
                                     ||
-                                    (string.IsNullOrEmpty(_dir) && !d.JailBreak && new FileInfo(AddressBookImagesDbPath).Length > 0))
+                                    (string.IsNullOrEmpty(_dir) && !d.JailBreak && new System.IO.FileInfo(AddressBookImagesDbPath).Length > 0))
                                 {
                                     temp = Path.GetTempFileName();
 
