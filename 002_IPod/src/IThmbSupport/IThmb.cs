@@ -204,7 +204,7 @@ namespace IPod.IThmbSupport
 
 		private Bitmap GetRgb555Bmp(int width, int height, byte[] src)
 		{
-			return GetBmpByPixelFormat(width, height, src, PixelFormat.Format16bppRgb555);
+			return GetBgr32Bmp(width, height, Expand16(src, 5));
 		}
 
 		private Bitmap GetBgr32Bmp(int width, int height, byte[] src)
@@ -214,7 +214,24 @@ namespace IPod.IThmbSupport
 
 		private Bitmap GetRgb565Bmp(int width, int height, byte[] src)
 		{
-			return GetBmpByPixelFormat(width, height, src, PixelFormat.Format16bppRgb565);
+			return GetBgr32Bmp(width, height, Expand16(src, 6));
+		}
+
+		/// <summary>
+		/// 16-bit pixels (5 bits red, 5 or 6 green, 5 blue) widened to 32-bit BGR, because GDI+ on
+		/// Mono (libgdiplus) cannot lock 16-bit bitmaps.
+		/// </summary>
+		private byte[] Expand16(byte[] src, int greenBits)
+		{
+			byte[] ret = new byte[src.Length * 2];
+			for (int i = 0; i + 1 < src.Length; i += 2)
+			{
+				int v = src[i] | (src[i + 1] << 8);
+				ret[i * 2] = (byte)((v & 0x1f) << 3);
+				ret[i * 2 + 1] = (byte)(((v >> 5) & ((1 << greenBits) - 1)) << (8 - greenBits));
+				ret[i * 2 + 2] = (byte)(((v >> (5 + greenBits)) & 0x1f) << 3);
+			}
+			return ret;
 		}
 		private Bitmap GetYuvBmp(int width, int height, byte[] src)
 		{
