@@ -51,13 +51,13 @@ namespace Microsoft.Office.Interop.Outlook
         // The process-wide store: one folder tree per default folder.
         static readonly Dictionary<OlDefaultFolders, MAPIFolder> _defaultFolders = new Dictionary<OlDefaultFolders, MAPIFolder>();
 
-        public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType)
+        public MAPIFolder GetDefaultFolder(OlDefaultFolders folderType)
         {
-            if (!_defaultFolders.ContainsKey(FolderType))
+            if (!_defaultFolders.ContainsKey(folderType))
             {
-                _defaultFolders.Add(FolderType, new MAPIFolder("Contacts"));
+                _defaultFolders.Add(folderType, new MAPIFolder("Contacts"));
             }
-            return _defaultFolders[FolderType];
+            return _defaultFolders[folderType];
         }
     }
 
@@ -95,7 +95,7 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal readonly List<object> _saved = new List<object>();
 
-        public object Add(object Type)
+        public object Add(object type)
         {
             return new ContactItem(this);
         }
@@ -110,9 +110,9 @@ namespace Microsoft.Office.Interop.Outlook
     {
         readonly List<MAPIFolder> _list = new List<MAPIFolder>();
 
-        public MAPIFolder Add(string Name, object Type)
+        public MAPIFolder Add(string name, object type)
         {
-            MAPIFolder folder = new MAPIFolder(Name);
+            MAPIFolder folder = new MAPIFolder(name);
             _list.Add(folder);
             return folder;
         }
@@ -125,7 +125,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Explorers
     {
-        public Explorer Add(object Folder, OlFolderDisplayMode DisplayMode)
+        public Explorer Add(object folder, OlFolderDisplayMode displayMode)
         {
             return new Explorer();
         }
@@ -206,9 +206,9 @@ namespace Microsoft.Office.Interop.Outlook
         /// <summary>
         /// Keeps a copy of the picture file's bytes with the contact.
         /// </summary>
-        public void AddPicture(string Path)
+        public void AddPicture(string path)
         {
-            _picture = File.ReadAllBytes(Path);
+            _picture = File.ReadAllBytes(path);
         }
 
         /// <summary>
