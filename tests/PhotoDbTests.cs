@@ -11,55 +11,51 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// A player folder holding Photos/Photo Database written byte by byte, two .ithmb files and
-    /// one full-size file. Photo 100 (album Holiday): a 16x16 green BGR32 thumbnail (1064, listed
-    /// first) and an 8x8 red JPEG one (1081). Photo 101 (no album): an 8x8 blue BGR32 thumbnail
-    /// and a 16x16 yellow JPEG one. Photo 102 (album Holiday): a full-size file and a 16x16 red
-    /// BGR32 thumbnail. The master album Library lists all three. (Mono's libgdiplus cannot lock
-    /// or save 16-bit bitmaps, so IThmb's RGB565/RGB555 formats do not decode there.)
+    /// A player folder holding Photos/Photo Database written byte by byte, four .ithmb files and
+    /// one full-size file. Photo 100 (album Holiday): RGB565 thumbnails, 16x16 green (1024,
+    /// listed first) and 8x8 red (1023). Photo 101 (no album): RGB555 thumbnails, 8x8 blue
+    /// (3008) and 16x16 yellow (3009, at offset 64). Photo 102 (album Holiday): a full-size file
+    /// and a 16x16 red thumbnail (1024, offset 512). The master album Library lists all three.
     /// </summary>
     public class PhotoDbTests : IDisposable
     {
         private static readonly byte[] FullSize = Encoding.ASCII.GetBytes("full size picture");
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "photodb-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        private readonly PlayerFolder _folder = new PlayerFolder();
         private readonly string _out;
 
         public PhotoDbTests()
         {
-            _out = Path.Combine(_root, "out");
-            Directory.CreateDirectory(Path.Combine(_root, "Photos", "Thumbs"));
-            Directory.CreateDirectory(Path.Combine(_root, "Photos", "Full Resolution"));
+            _out = _folder.Root + "out";
             Directory.CreateDirectory(_out);
         }
 
         public void Dispose()
         {
-            Directory.Delete(_root, true);
+            _folder.Dispose();
         }
 
-        private Device NewDevice(bool withDatabase)
+        private Device NewDevice()
         {
-            if (withDatabase)
-            {
-                byte[] red = Jpeg(8, Color.Red), yellow = Jpeg(16, Color.Yellow);
-                byte[] images = List("mhli",
-                    Rec("mhii", 0x98, Cat(Thumb(1064, 0, 1024, 16), Thumb(1081, 0, red.Length, 8)), 2, 100),
-                    Rec("mhii", 0x98, Cat(Thumb(1064, 2048, 256, 8), Thumb(1081, red.Length, yellow.Length, 16)), 2, 101),
-                    Rec("mhii", 0x98, Cat(Thumb(1064, 1024, 1024, 16),
-                        Rec("mhod", 24, Rec("mhni", 0x4c, Str(3, ":Full Resolution:IMG_0001.jpg"), 1, 1), 5)), 2, 102));
-                byte[] albums = List("mhla", Album(1, "Library", 100, 101, 102), Album(2, "Holiday", 100, 102));
-                Write("Photo Database", Rec("mhfd", 0x84, Cat(Rec("mhsd", 0x60, images, 1), Rec("mhsd", 0x60, albums, 2),
-                    Rec("mhsd", 0x60, List("mhlf"), 3)), 0, 2, 3));
-                Write("Thumbs/F1064_1.ithmb", Cat(Pixels(256, 0x00FF00), Pixels(256, 0xFF0000), Pixels(64, 0x0000FF)));
-                Write("Thumbs/F1081_1.ithmb", Cat(red, yellow));
-                Write("Full Resolution/IMG_0001.jpg", FullSize);
-            }
-            return new IPodDevice(new FlashDiskInfo { Root = _root }, "iPod_Control");
+            byte[] images = List("mhli",
+                Rec("mhii", 0x98, Cat(Thumb(1024, 0, 16), Thumb(1023, 0, 8)), 2, 100),
+                Rec("mhii", 0x98, Cat(Thumb(3008, 0, 8), Thumb(3009, 64, 16)), 2, 101),
+                Rec("mhii", 0x98, Cat(Thumb(1024, 512, 16),
+                    Rec("mhod", 24, Rec("mhni", 0x4c, Str(3, ":Full Resolution:IMG_0001.jpg"), 1, 1), 5)), 2, 102));
+            byte[] albums = List("mhla", Album(1, "Library", 100, 101, 102), Album(2, "Holiday", 100, 102));
+            Write("Photo Database", Rec("mhfd", 0x84, Cat(Rec("mhsd", 0x60, images, 1), Rec("mhsd", 0x60, albums, 2),
+                Rec("mhsd", 0x60, List("mhlf"), 3)), 0, 2, 3));
+            Write("Thumbs/F1024_1.ithmb", Cat(Pixels(256, 0x07E0), Pixels(256, 0xF800)));
+            Write("Thumbs/F1023_1.ithmb", Pixels(64, 0xF800));
+            Write("Thumbs/F3008_1.ithmb", Pixels(64, 0x001F));
+            Write("Thumbs/F3009_1.ithmb", Cat(new byte[64], Pixels(256, 0x7FE0)));
+            Write("Full Resolution/IMG_0001.jpg", FullSize);
+            return _folder.Player("iPod_Control");
         }
 
         private void Write(string name, byte[] data)
         {
-            File.WriteAllBytes(Path.Combine(_root, "Photos", name), data);
+            Directory.CreateDirectory(Path.GetDirectoryName(_folder.Root + "Photos/" + name));
+            File.WriteAllBytes(_folder.Root + "Photos/" + name, data);
         }
 
         // A record: its name, header size, total size at 8, then the values from offset 12.
@@ -98,10 +94,10 @@ namespace Tests
         }
 
         // A thumbnail mhod around an mhni: correlation id, offset, size, then height and width.
-        private static byte[] Thumb(int correlationId, int offset, int size, int side)
+        private static byte[] Thumb(int correlationId, int offset, int side)
         {
             return Rec("mhod", 24, Rec("mhni", 0x4c, Str(3, ":Thumbs:F" + correlationId + "_1.ithmb"),
-                1, correlationId, offset, size, 0, side | (side << 16)), 2);
+                1, correlationId, offset, side * side * 2, 0, side | (side << 16)), 2);
         }
 
         private static byte[] Album(int id, string name, params int[] photos)
@@ -110,24 +106,9 @@ namespace Tests
                 1, photos.Length, id);
         }
 
-        // BGR32 pixels, as IThmb reads format 1064.
-        private static byte[] Pixels(int count, int rgb)
+        private static byte[] Pixels(int count, ushort pixel)
         {
-            return Cat(Enumerable.Repeat(BitConverter.GetBytes(rgb), count).ToArray());
-        }
-
-        private static byte[] Jpeg(int side, Color color)
-        {
-            using (Bitmap bmp = new Bitmap(side, side))
-            using (MemoryStream ms = new MemoryStream())
-            {
-                using (Graphics g = Graphics.FromImage(bmp))
-                {
-                    g.Clear(color);
-                }
-                bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                return ms.ToArray();
-            }
+            return Cat(Enumerable.Repeat(BitConverter.GetBytes(pixel), count).ToArray());
         }
 
         private static PhotoBase Photo(PhotoDatabaseBase db, long id)
@@ -135,28 +116,27 @@ namespace Tests
             return db.Photos.Single(p => p.Id == id);
         }
 
-        private static void AssertColor(Image image, int side, int r, int g, int b)
+        private static void AssertColor(Image image, int side, Color color)
         {
             using (Bitmap bmp = new Bitmap(image))
             {
                 Assert.Equal(new Size(side, side), bmp.Size);
-                Color c = bmp.GetPixel(side / 2, side / 2);
-                Assert.True(Math.Abs(c.R - r) < 24 && Math.Abs(c.G - g) < 24 && Math.Abs(c.B - b) < 24, c.ToString());
+                Assert.True(PlayerFolder.Near(color, bmp.GetPixel(side / 2, side / 2)), bmp.GetPixel(side / 2, side / 2).ToString());
             }
         }
 
-        private static void AssertJpeg(string path, int r, int g, int b)
+        private static void AssertJpeg(string path, Color color)
         {
             using (Image image = Image.FromFile(path))
             {
-                AssertColor(image, 16, r, g, b);
+                AssertColor(image, 16, color);
             }
         }
 
         [Fact]
         public void PhotoDatabaseReadsPhotosAlbumsAndMasterAlbum()
         {
-            PhotoDatabaseBase db = NewDevice(true).PhotoDatabase;
+            PhotoDatabaseBase db = NewDevice().PhotoDatabase;
 
             Assert.Equal(new long[] { 100, 101, 102 }, db.Photos.Select(p => p.Id).OrderBy(id => id));
             // The master album holds every photo and is kept out of Albums.
@@ -167,14 +147,14 @@ namespace Tests
             Assert.Equal(new long[] { 100, 102 }, holiday.Photos.Select(p => p.Id));
             Assert.Same(holiday, Photo(db, 100).Album);
             Assert.Null(Photo(db, 101).Album);
-            Assert.Equal(Path.Combine(_root, "Photos", "Full Resolution", "IMG_0001.jpg"), Photo(db, 102).FullSizeFile);
+            Assert.Equal(Path.Combine(_folder.Root + "Photos", "Full Resolution", "IMG_0001.jpg"), Photo(db, 102).FullSizeFile);
             Assert.Null(Photo(db, 100).FullSizeFile);
         }
 
         [Fact]
         public void ExportAlbumsCopiesFullSizeFileOrWritesLargestThumbnail()
         {
-            PhotoDatabaseBase db = NewDevice(true).PhotoDatabase;
+            PhotoDatabaseBase db = NewDevice().PhotoDatabase;
             List<double> percents = new List<double>();
             db.ExportProgress += (s, e) => percents.Add(e.Percent);
             ExportResult result = new ExportResult();
@@ -184,7 +164,7 @@ namespace Tests
             Assert.Equal(2, result.Photos);
             Assert.Equal(new double[] { 0, 0.5 }, percents);
             // The largest thumbnail, although listed first: 16x16 green.
-            AssertJpeg(Path.Combine(_out, "Holiday", "100.jpg"), 0, 255, 0);
+            AssertJpeg(Path.Combine(_out, "Holiday", "100.jpg"), Color.Lime);
             // With the full-size file present the thumbnail is not used.
             Assert.Equal(FullSize, File.ReadAllBytes(Path.Combine(_out, "Holiday", "IMG_0001.jpg")));
             Assert.False(File.Exists(Path.Combine(_out, "Holiday", "102.jpg")));
@@ -193,7 +173,7 @@ namespace Tests
         [Fact]
         public void ExportPhotosPutsAlbumPhotosInTheirAlbumFolder()
         {
-            PhotoDatabaseBase db = NewDevice(true).PhotoDatabase;
+            PhotoDatabaseBase db = NewDevice().PhotoDatabase;
             List<string> proposed = new List<string>();
             db.CheckFilePath += (s, e) =>
             {
@@ -207,16 +187,16 @@ namespace Tests
             Assert.Equal(3, result.Photos);
             Assert.Equal(new[] { Path.Combine(_out, "Holiday", "100.jpg"), Path.Combine(_out, "101.jpg"),
                 Path.Combine(_out, "Holiday", "IMG_0001.jpg") }, proposed);
-            AssertJpeg(Path.Combine(_out, "Holiday", "100.jpg"), 0, 255, 0);
-            // A JPEG thumbnail after another one in its file.
-            AssertJpeg(Path.Combine(_out, "yellow.jpg"), 255, 255, 0);
+            AssertJpeg(Path.Combine(_out, "Holiday", "100.jpg"), Color.Lime);
+            // RGB555 at offset 64 of its file.
+            AssertJpeg(Path.Combine(_out, "yellow.jpg"), Color.Yellow);
             Assert.Equal(FullSize, File.ReadAllBytes(Path.Combine(_out, "Holiday", "IMG_0001.jpg")));
         }
 
         [Fact]
         public void LoadSmallPhotosUsesTheSmallestThumbnail()
         {
-            PhotoDatabaseBase db = NewDevice(true).PhotoDatabase;
+            PhotoDatabaseBase db = NewDevice().PhotoDatabase;
             PhotoBase p100 = Photo(db, 100);
             PhotoBase p101 = Photo(db, 101);
 
@@ -224,14 +204,14 @@ namespace Tests
             db.LoadSmallPhotos(p101);
 
             Assert.True(p100.Loaded && p101.Loaded);
-            AssertColor(p100.SmallPhoto, 8, 255, 0, 0);
-            AssertColor(p101.SmallPhoto, 8, 0, 0, 255);
+            AssertColor(p100.SmallPhoto, 8, Color.Red);
+            AssertColor(p101.SmallPhoto, 8, Color.Blue);
         }
 
         [Fact]
         public void ThumbnailExportSkipsAClearedPathAndStopsWhenCancelled()
         {
-            PhotoDatabaseBase db = NewDevice(true).PhotoDatabase;
+            PhotoDatabaseBase db = NewDevice().PhotoDatabase;
             db.CheckFilePath += (s, e) =>
             {
                 if (e.FilePath.EndsWith("100.jpg")) e.FilePath = "";
@@ -254,13 +234,16 @@ namespace Tests
         [Fact]
         public void NoFileOrCreateFreshGivesAnEmptyDatabase()
         {
-            Device fresh = NewDevice(true);
+            Device fresh = NewDevice();
             fresh.LoadPhotoDatabase(true);
-            foreach (PhotoDatabaseBase db in new[] { fresh.PhotoDatabase, new IPodDevice(new FlashDiskInfo { Root = _out + Path.DirectorySeparatorChar }, "iPod_Control").PhotoDatabase })
+            using (PlayerFolder empty = new PlayerFolder())
             {
-                Assert.Empty(db.Photos);
-                Assert.Empty(db.Albums);
-                Assert.Null(db.MasterAlbum);
+                foreach (PhotoDatabaseBase db in new[] { fresh.PhotoDatabase, empty.Player("iPod_Control").PhotoDatabase })
+                {
+                    Assert.Empty(db.Photos);
+                    Assert.Empty(db.Albums);
+                    Assert.Null(db.MasterAlbum);
+                }
             }
         }
     }
