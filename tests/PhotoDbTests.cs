@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using IPod;
-using IPod.iPodSupport;
 using Xunit;
 
 namespace Tests
