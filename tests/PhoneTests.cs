@@ -32,11 +32,8 @@ namespace Tests
 
         public void Dispose()
         {
-            if (Directory.Exists(Root))
-            {
-                Directory.Delete(Root, true);
-                Wait(() => _disconnected.Count >= _connected.Count);
-            }
+            Directory.Delete(Root, true);
+            Wait(() => _disconnected.Count >= _connected.Count);
             Device.Uninit();
             Device.DeviceConnected -= OnConnected;
             Device.DeviceDisconnected -= OnDisconnected;
@@ -56,12 +53,11 @@ namespace Tests
         }
 
         // A file in the phone's folder (path under the folder), its folders created.
-        private string Put(string path, byte[] data = null)
+        private void Put(string path, byte[] data = null)
         {
             string file = Path.Combine(Root, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, data ?? new byte[] { 1, 2, 3 });
-            return file;
         }
 
         private string Jpeg(string path, int width, int height)
@@ -73,12 +69,13 @@ namespace Tests
         private IPhoneDevice Connect(bool jailbreak = false)
         {
             int count = _connected.Count;
-            Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("IPOD_PHONE_JAILBREAK", jailbreak ? "1" : "0");
             Environment.SetEnvironmentVariable("IPOD_PHONE_ROOT", Root);
             if (!_started)
+            {
                 Device.Init();
-            _started = true;
+                _started = true;
+            }
             Wait(() => _connected.Count > count);
             return Assert.IsType<IPhoneDevice>(_connected[count]);
         }
@@ -321,7 +318,7 @@ namespace Tests
             string backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Apple Computer", "MobileSync", "Backup", "5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5");
             try
             {
-                // the backup program is found on PATH, as the phone library's own folder is
+                // Backup starts the program by its bare name: it is found on PATH
                 Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + path);
                 IPhoneDevice phone = Connect();
 
