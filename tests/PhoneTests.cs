@@ -32,7 +32,7 @@ namespace Tests
 
         public void Dispose()
         {
-            Directory.Delete(Root, true);
+            _phone.Dispose();
             Wait(() => _disconnected.Count >= _connected.Count);
             Device.Uninit();
             Device.DeviceConnected -= OnConnected;
