@@ -208,7 +208,8 @@ namespace Tests
 
             phone.DeleteFile("/Notes/new.txt");
             Assert.False(File.Exists(Path.Combine(media, "Notes/new.txt")));
-            phone.RenameFile("/Notes/a.txt", "/Notes/c.txt");
+            // a path of 16 bytes: under Mono only the zero the caller adds tells the library where it ends
+            phone.RenameFile("/Notes/inner.txt", "/Notes/c.txt");
             phone.RenameDirectory("/Notes/Old", "/Notes/Older");
             Assert.True(File.Exists(Path.Combine(media, "Notes/c.txt")) && File.Exists(Path.Combine(media, "Notes/Older/b.txt")));
             phone.CreateDirectory("/Made");
@@ -268,7 +269,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TracksAndPhotosOfAJailbrokenPhoneExport()
+        public void TracksAndPhotosOfThePhoneExport()
         {
             MediaLibrary("Library",
                 new object[] { "Song", "iTunes_Control/Music/F00/ABCD.mp3", 1 },
@@ -283,11 +284,11 @@ namespace Tests
                 insert into ZGENERICASSET values (1, 'DCIM/100APPLE', @p1, 0);
                 insert into Z_8ASSETS values (5, 1);", "Holiday", "IMG_0001.JPG");
             string jpeg = Jpeg(MediaDir + "/DCIM/100APPLE/IMG_0001.JPG", 40, 30);
-            IPhoneDevice phone = Connect(true);
+            IPhoneDevice phone = Connect();
 
             TrackDatabaseBase tracks = phone.TrackDatabase;
             Assert.Equal(new[] { "Song", "Story" }, tracks.Tracks.Select(t => t.Title).OrderBy(t => t));
-            Assert.Equal("/private/var/mobile/Media/Books/Story.epub", tracks.Tracks.Single(t => t.Type == MediaType.Book).FilePath);
+            Assert.Equal("/Books/Story.epub", tracks.Tracks.Single(t => t.Type == MediaType.Book).FilePath);
             ExportResult result = new ExportResult();
             string music = Path.Combine(_out, "Music"), books = Path.Combine(_out, "Books");
             Assert.True(tracks.ExportTracks(music, null, null, null, null, books, null, tracks.Tracks, SubFolderRule.Album, -1, null, result));
@@ -298,7 +299,7 @@ namespace Tests
             Assert.Equal(1, result.Books);
 
             PhotoDatabaseBase db = phone.PhotoDatabase;
-            Assert.Equal("/private/var/mobile/Media/DCIM/100APPLE/IMG_0001.JPG", db.Photos.Single().FullSizeFile);
+            Assert.Equal("/DCIM/100APPLE/IMG_0001.JPG", db.Photos.Single().FullSizeFile);
             Assert.Equal(new[] { "Holiday" }, db.Albums.Select(a => a.Name));
             result = new ExportResult();
             Assert.True(db.ExportAlbums(_out, db.Albums, -1, result));

@@ -421,13 +421,13 @@ namespace IPod.IPhoneSupport
 			string fullpath = this.FullPath(_currentDirectory, path);
 			// A missing file is ignored silently. The result of the remove call is not checked.
 			if (FileExists(fullpath))
-				MobileDevice.AFCRemovePath(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath));
+				MobileDevice.AFCRemovePath(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"));
 		}
 
 		public override void CreateDirectory(string path)
 		{
 			string fullpath = this.FullPath(_currentDirectory, path);
-			if (MobileDevice.AFCDirectoryCreate(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath)) != 0)
+			if (MobileDevice.AFCDirectoryCreate(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0")) != 0)
 				throw new IOException(string.Format("AFCDirectoryCreate failed. Path: {0}", path));
 		}
 		
@@ -604,7 +604,7 @@ namespace IPod.IPhoneSupport
 		{
 			nint dir = new IntPtr();
 			string fullpath = this.FullPath(_currentDirectory, path);
-			if (MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath), ref dir) != 0)
+			if (MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"), ref dir) != 0)
 				return new string[0];
 
 			string d = null;
@@ -629,7 +629,7 @@ namespace IPod.IPhoneSupport
 		{
 			nint dir = new IntPtr();
 			string fullpath = this.FullPath(_currentDirectory, path);
-			int ret = MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath), ref dir);
+			int ret = MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"), ref dir);
 			if (ret != 0)
 			{
 				JcControl.JcUtility.Log(string.Format("AFCDirectoryOpen Error: ret={3}, path={0}, full_path={1}, _currentDirectory={2}", path, fullpath, this._currentDirectory, ret));
@@ -660,7 +660,7 @@ namespace IPod.IPhoneSupport
 			List<FileInfo> list = new List<FileInfo>();
 			string fullpath = this.FullPath(_currentDirectory, path);
 			nint dir = new IntPtr();
-			if (MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath), ref dir) != 0)
+			if (MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"), ref dir) != 0)
 				return list;
 
 			string d = null;
@@ -694,7 +694,7 @@ namespace IPod.IPhoneSupport
 		{
 			string fullpath = this.FullPath(_currentDirectory, path);
 			if (this.IsDirectory(fullpath))
-				MobileDevice.AFCRemovePath(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath));
+				MobileDevice.AFCRemovePath(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"));
 		}
 
 		/// <summary>
@@ -732,7 +732,7 @@ namespace IPod.IPhoneSupport
 			type = FileType.File;
 
 			nint info = new IntPtr();
-			if (MobileDevice.AFCFileInfoOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(path), out info) != 0)
+			if (MobileDevice.AFCFileInfoOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(path + "\0"), out info) != 0)
 				return false;
 
 			Dictionary<string, string> d = MobileDevice.ReadDictionary(info);
@@ -762,7 +762,7 @@ namespace IPod.IPhoneSupport
 		/// </summary>
 		public void Rename(string sourceName, string destName)
 		{
-			MobileDevice.AFCRenamePath(_afcHandle, System.Text.Encoding.UTF8.GetBytes(FullPath(this._currentDirectory, sourceName)), System.Text.Encoding.UTF8.GetBytes(FullPath(this._currentDirectory, destName)));
+			MobileDevice.AFCRenamePath(_afcHandle, System.Text.Encoding.UTF8.GetBytes(FullPath(this._currentDirectory, sourceName) + "\0"), System.Text.Encoding.UTF8.GetBytes(FullPath(this._currentDirectory, destName) + "\0"));
 		}
 
 		public void Copy(string sourceName, string destName)

@@ -42,7 +42,7 @@ namespace IPod.IPhoneSupport
 		{
 			string fullpath = phone.FullPath(phone.CurrentDirectory, path);
 			long handle;
-			int ret = MobileDevice.AFCFileRefOpen(phone.AFCHandle, Encoding.UTF8.GetBytes(fullpath), mode, 0, out handle);
+			int ret = MobileDevice.AFCFileRefOpen(phone.AFCHandle, Encoding.UTF8.GetBytes(fullpath + "\0"), mode, 0, out handle);
 			if (ret != 0)
 				throw new IOException(string.Format("AFCFileRefOpen failed with error {0}: {1}", ret, fullpath));
 			return new IPhoneFile(phone, fullpath, handle, mode);
