@@ -18,9 +18,10 @@ namespace Tests
         const string Lookups = "create table genre (genre_id integer, genre text); create table album (album_pid integer, album text); create table item_artist (item_artist_pid integer, item_artist text);";
 
         /// <summary>
-        /// MediaLibrary.sqlitedb with four tracks in F00: a song, a video, a TV show and a
-        /// podcast-flagged song; the library container and one playlist holding the song and the
-        /// video. Without isPodcast the item_extra table is the older one.
+        /// MediaLibrary.sqlitedb with five tracks in F00: a song, a video, a TV show, a
+        /// podcast-flagged song and an audiobook; the library container and one playlist holding
+        /// the song and the video; a ringtone in Ringtones.plist. Without isPodcast the item_extra
+        /// table is the older one.
         /// </summary>
         static IPodDevice MediaLibraryPlayer(PlayerFolder folder, bool isPodcast)
         {
@@ -38,6 +39,7 @@ namespace Tests
                 new object[] { 2, "Clip", "b.m4v", 2, 800, 0, "Film", "Studio", "Reel" },
                 new object[] { 3, "Episode", "c.m4v", 0x40, 60000, 0, "Drama", "Net", "Season" },
                 new object[] { 4, "Talk", "d.mp3", 1, 1000, 1, "Speech", "Host", "Show" },
+                new object[] { 5, "Chapter", "e.m4b", 8, 5000, 0, "Story", "Reader", "Tales" },
             };
             foreach (object[] r in rows)
             {
@@ -46,6 +48,9 @@ namespace Tests
                     r[0], r[6], r[8], r[7], r[1], r[2], r[3], r[4], r[5]);
                 folder.File("iPod_Control/Music/F00/" + r[2], "data of " + r[1]);
             }
+            folder.File("iPod_Control/iTunes/Ringtones.plist", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict><key>Ringtones</key><dict>" +
+                "<key>RING.m4r</key><dict><key>Name</key><string>Bell</string><key>Total Time</key><integer>30250</integer></dict></dict></dict></plist>");
+            folder.File("iPod_Control/Ringtones/RING.m4r", "data of Bell");
             return player;
         }
 
@@ -98,13 +103,15 @@ namespace Tests
                 Assert.Equal("Episode", Assert.Single(db.TVShows["*|*|*"]).Title);
                 Assert.True(db.TVShowAlbums["*"]["Net"].ContainsKey("Season"));
                 Assert.Equal("Talk", Assert.Single(db.Podcasts["*|*|*"]).Title);
-                Assert.Empty(db.Audiobooks["*|*|*"]);
-                Assert.Empty(db.Ringtones["*|*|*"]);
+                Assert.Equal("Chapter", Assert.Single(db.Audiobooks["*|*|*"]).Title);
+                TrackBase ring = Assert.Single(db.Ringtones["*|*|*"]);
+                Assert.Equal(("Bell", new TimeSpan(0, 0, 0, 30, 250), MediaType.Ringtone), (ring.Title, ring.Duration, ring.Type));
+                Assert.Empty(db.Books["*|*|*"]);
             }
         }
 
         [Fact]
-        public void ItlpLibraryAndRingtonesPlist()
+        public void ItlpLibraryWithItsLocations()
         {
             using (PlayerFolder folder = new PlayerFolder())
             {
@@ -120,8 +127,6 @@ namespace Tests
                 PlayerFolder.Sql(dir + "Locations.itdb", "create table base_location (id integer, path text); insert into base_location values (3, @p0);" +
                     "create table location (item_pid integer, base_location_id integer, location text);" +
                     "insert into location values (1, 3, 'x.m4a'); insert into location values (2, 9, 'Books:y.m4b');", "iTunes_Control:Music:F01");
-                folder.File("iTunes_Control/iTunes/Ringtones.plist", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict><key>Ringtones</key><dict>" +
-                    "<key>RING.m4r</key><dict><key>Name</key><string>Bell</string><key>Total Time</key><integer>30250</integer></dict></dict></dict></plist>");
 
                 TrackDatabaseBase db = player.TrackDatabase;
                 Assert.IsType<SqliteTrackDatabase>(db);
@@ -133,15 +138,6 @@ namespace Tests
                 Assert.Equal("Book One", Assert.Single(db.Audiobooks["Jazz|Reader|Tales"]).Title);
                 Assert.True(db.AudiobookAlbums["Jazz"]["*"].ContainsKey("Tales"));
                 Assert.Equal("Blue", Assert.Single(db.Music["Jazz|Miles|Kind"]).Title);
-
-                // The ringtones plist is read by the MediaLibrary readers, beside the library.
-                PlayerFolder.Sql(folder.Root + "iTunes_Control/iTunes/MediaLibrary.sqlitedb", "create table db_info (primary_container_pid integer); create table base_location (base_location_id integer, path text);" +
-                    Item + Lookups + "create table item_extra (item_pid integer, title text, location text, media_kind integer, total_time_ms real, is_podcast integer);" +
-                    "create table container (container_pid integer, name text); create table container_items (container_pid integer, item_pid_data blob);");
-                player.CreateEmptyTrackDatabase();
-                TrackBase ring = Assert.Single(player.TrackDatabase.Ringtones["*|*|*"]);
-                Assert.Equal(("Bell", new TimeSpan(0, 0, 0, 30, 250), MediaType.Ringtone), (ring.Title, ring.Duration, ring.Type));
-                Assert.EndsWith("Ringtones/RING.m4r", ring.FilePath.Replace("//", "/"));
             }
         }
 
@@ -159,10 +155,10 @@ namespace Tests
                 TrackDatabaseBase db = MediaLibraryPlayer(folder, true).TrackDatabase;
                 var rules = new Dictionary<SubFolderRule, string[]>
                 {
-                    { SubFolderRule.Album, new[] { "movies/Reel/Clip.m4v", "music/First/Song.mp3", "podcasts/Show/Talk.mp3", "tv/Season/Episode.m4v" } },
-                    { SubFolderRule.Artist, new[] { "movies/Studio/Clip.m4v", "music/Band/Song.mp3", "podcasts/Host/Talk.mp3", "tv/Net/Episode.m4v" } },
-                    { SubFolderRule.Genre, new[] { "movies/Film/Clip.m4v", "music/Rock/Song.mp3", "podcasts/Speech/Talk.mp3", "tv/Drama/Episode.m4v" } },
-                    { SubFolderRule.ArtistAlbum, new[] { "movies/Studio/Reel/Clip.m4v", "music/Band/First/Song.mp3", "podcasts/Host/Show/Talk.mp3", "tv/Net/Season/Episode.m4v" } },
+                    { SubFolderRule.Album, new[] { "books/Tales/Chapter.m4b", "movies/Reel/Clip.m4v", "music/First/Song.mp3", "podcasts/Show/Talk.mp3", "rings/Bell.m4r", "tv/Season/Episode.m4v" } },
+                    { SubFolderRule.Artist, new[] { "books/Reader/Chapter.m4b", "movies/Studio/Clip.m4v", "music/Band/Song.mp3", "podcasts/Host/Talk.mp3", "rings/Bell.m4r", "tv/Net/Episode.m4v" } },
+                    { SubFolderRule.Genre, new[] { "books/Story/Chapter.m4b", "movies/Film/Clip.m4v", "music/Rock/Song.mp3", "podcasts/Speech/Talk.mp3", "rings/Bell.m4r", "tv/Drama/Episode.m4v" } },
+                    { SubFolderRule.ArtistAlbum, new[] { "books/Reader/Tales/Chapter.m4b", "movies/Studio/Reel/Clip.m4v", "music/Band/First/Song.mp3", "podcasts/Host/Show/Talk.mp3", "rings/Bell.m4r", "tv/Net/Season/Episode.m4v" } },
                 };
                 foreach (var rule in rules)
                 {
@@ -170,7 +166,7 @@ namespace Tests
                     ExportResult result = new ExportResult();
                     Assert.True(db.ExportTracks(dir + "music", dir + "movies", dir + "tv", dir + "podcasts", dir + "books", dir + "rings", db.Tracks, rule.Key, -1, null, result));
                     Assert.Equal(rule.Value, Files(dir));
-                    Assert.Equal((1, 1, 1, 1), (result.Music, result.Movies, result.TVShows, result.Podcasts));
+                    Assert.Equal((1, 1, 1, 1, 1, 1), (result.Music, result.Movies, result.TVShows, result.Podcasts, result.Audiobooks, result.Ringtones));
                 }
                 Assert.Equal("data of Song", File.ReadAllText(pc.Root + "Album/music/First/Song.mp3"));
             }
