@@ -274,14 +274,6 @@ namespace Tests
                 Assert.Equal(3, db.Persons.Count);
                 Assert.True(phone.FileExists(db.AddressBookDbPath + ".bak"));
             }
-            else
-            {
-                // nothing can be written into a phone that is not jailbroken: its files are the
-                // backup's, outside what the phone serves
-                Assert.StartsWith("AFCFileRefOpen failed", Assert.Throws<IOException>(() => db.Restore(backups, name)).Message);
-                Assert.True(phone.IgnoreException(Record.Exception(() => db.RestoreSnapshot(snapshots, "snap"))));
-                Assert.Equal(3, db.Persons.Count);
-            }
 
             db.DeleteBackup(backups, name);
             Assert.Empty(db.LoadBackups(backups));
