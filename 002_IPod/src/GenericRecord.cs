@@ -13,14 +13,6 @@ namespace IPod {
 			_data = ReadRecordBytes (reader, TotalSize - 12);
 		}
 
-		static byte[] ReadRecordBytes (BinaryReader reader, int count)
-		{
-			Stream stream = reader.BaseStream;
-			if (stream.CanSeek && count > stream.Length - stream.Position)
-				throw new InvalidDataException ("Record size exceeds the database length");
-			return reader.ReadBytes (count);
-		}
-
 		public override void Save (DatabaseRecord db, BinaryWriter writer)
 		{
 			WriteName (writer);

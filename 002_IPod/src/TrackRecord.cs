@@ -38,14 +38,6 @@ namespace IPod {
 			}
 		}
 
-		static byte[] ReadRecordBytes (BinaryReader reader, int count)
-		{
-			Stream stream = reader.BaseStream;
-			if (stream.CanSeek && count > stream.Length - stream.Position)
-				throw new InvalidDataException ("Record size exceeds the database length");
-			return reader.ReadBytes (count);
-		}
-
 		public string GetDetail (DetailType type)
 		{
 			foreach (DetailRecord detail in _details) {
