@@ -144,7 +144,7 @@ namespace IPod {
 			}
 		}
 
-		MediaType ToMediaType (int type)
+		internal static MediaType ToMediaType (int type)
 		{
 			switch (type) {
 			case 0:

@@ -41,7 +41,8 @@ namespace IPod {
 				track.Genre = record.GetDetail (DetailType.Genre);
 				track.FilePath = GetFilesystemPath (record.GetDetail (DetailType.Location));
 				track.Duration = new TimeSpan (0, 0, 0, record.Length / 1000, record.Length % 1000);
-				track.Type = ToMediaType (record.MediaType);
+				// the same media kind numbers as the SQLite library
+				track.Type = SqliteTrackDatabase.ToMediaType (record.MediaType);
 				tracks[record.Id] = track;
 				_tracks.Add (track);
 			}
@@ -63,36 +64,6 @@ namespace IPod {
 					}
 				}
 				_playlists.Add (playlist);
-			}
-		}
-
-		MediaType ToMediaType (int type)
-		{
-			switch (type) {
-			case 0:
-				return MediaType.AudioVideo;
-			case 1:
-				return MediaType.Audio;
-			case 2:
-				return MediaType.Video;
-			case 4:
-				return MediaType.Podcast;
-			case 6:
-				return MediaType.VideoPodcast;
-			case 8:
-				return MediaType.Audiobook;
-			case 0x20:
-				return MediaType.MusicVideo;
-			case 0x40:
-				return MediaType.TVShow;
-			case 0x4000:
-				return MediaType.Ringtone;
-			case 0x400000:
-				return MediaType.Book;
-			case 0x800000:
-				return MediaType.Book;
-			default:
-				return MediaType.AudioVideo;
 			}
 		}
 
