@@ -5,20 +5,11 @@ using System.Collections.Generic;
 namespace IPod
 {
     /// <summary>
-    /// The phone's books, read from Books.plist in Device.BookPath, and indexed by genre, artist
-    /// and album the way TrackDatabaseBase indexes its categories.
+    /// The phone's books, read from Books.plist in Device.BookPath. They are tracks of type Book,
+    /// so TrackDatabaseBase files them into its book category.
     /// </summary>
-    public class BookDatabase
+    public class BookDatabase : TrackDatabaseBase
     {
-        #region variables
-
-        protected Device _device;
-        protected List<TrackBase> _bookList = new List<TrackBase>();
-        protected Dictionary<string, Dictionary<string, Dictionary<string, string>>> _bookAlbums = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
-        protected Dictionary<string, List<TrackBase>> _books = new Dictionary<string, List<TrackBase>>();
-
-        #endregion
-
         #region properties
 
         string BooksPListPath
@@ -33,22 +24,24 @@ namespace IPod
         {
             get
             {
-                return _bookList;
+                return _tracks;
             }
         }
 
-        public Dictionary<string, Dictionary<string, Dictionary<string, string>>> BookAlbums
+        public override Dictionary<string, Dictionary<string, Dictionary<string, string>>> BookAlbums
         {
             get
             {
+                FillMusicAndMovies();
                 return _bookAlbums;
             }
         }
 
-        public Dictionary<string, List<TrackBase>> Books
+        public override Dictionary<string, List<TrackBase>> Books
         {
             get
             {
+                FillMusicAndMovies();
                 return _books;
             }
         }
@@ -93,78 +86,11 @@ namespace IPod
                             book.Artist = info.ContainsKey("Artist") ? info["Artist"] as string : "";
                             book.Genre = info.ContainsKey("Genre") ? info["Genre"] as string : "";
                             book.FilePath = string.Format("{0}{1}{2}", _device.BookPath, _device.DirectorySeparatorChar, info.ContainsKey("Path") ? info["Path"] as string : "");
-                            _bookList.Add(book);
+                            _tracks.Add(book);
                         }
                     }
                 }
             }
-
-            // The same "*" seeds and key combinations as TrackDatabaseBase.FillMusicAndMovies.
-            _bookAlbums.Add("*", new Dictionary<string, Dictionary<string, string>>());
-            _bookAlbums["*"].Add("*", new Dictionary<string, string>());
-            _bookAlbums["*"]["*"].Add("*", null);
-            _books.Add("*|*|*", new List<TrackBase>());
-
-            foreach (TrackBase t in _bookList)
-            {
-                AddToAlbum("*", "*", t.Album);
-                AddToAlbum("*", t.Artist, "*");
-                AddToAlbum("*", t.Artist, t.Album);
-                AddToAlbum(t.Genre, "*", "*");
-                AddToAlbum(t.Genre, "*", t.Album);
-                AddToAlbum(t.Genre, t.Artist, "*");
-                AddToAlbum(t.Genre, t.Artist, t.Album);
-
-                AddToTrack("*", "*", "*", t);
-                AddToTrack("*", "*", t.Album, t);
-                AddToTrack("*", t.Artist, "*", t);
-                AddToTrack("*", t.Artist, t.Album, t);
-                AddToTrack(t.Genre, "*", "*", t);
-                AddToTrack(t.Genre, "*", t.Album, t);
-                AddToTrack(t.Genre, t.Artist, "*", t);
-                AddToTrack(t.Genre, t.Artist, t.Album, t);
-            }
-        }
-
-        /// <summary>
-        /// As TrackDatabaseBase.AddToAlbum: an empty name adds nothing.
-        /// </summary>
-        private void AddToAlbum(string genre, string artist, string album)
-        {
-            if (string.IsNullOrEmpty(genre) || string.IsNullOrEmpty(artist) || string.IsNullOrEmpty(album))
-            {
-                return;
-            }
-            if (!_bookAlbums.ContainsKey(genre))
-            {
-                _bookAlbums.Add(genre, new Dictionary<string, Dictionary<string, string>>());
-            }
-            if (!_bookAlbums[genre].ContainsKey(artist))
-            {
-                _bookAlbums[genre].Add(artist, new Dictionary<string, string>());
-            }
-            if (!_bookAlbums[genre][artist].ContainsKey(album))
-            {
-                _bookAlbums[genre][artist].Add(album, null);
-            }
-        }
-
-        /// <summary>
-        /// As TrackDatabaseBase.AddToTrack: keys are "genre|artist|album", an empty name adds
-        /// nothing.
-        /// </summary>
-        private void AddToTrack(string genre, string artist, string album, TrackBase t)
-        {
-            if (string.IsNullOrEmpty(genre) || string.IsNullOrEmpty(artist) || string.IsNullOrEmpty(album))
-            {
-                return;
-            }
-            string s = genre + "|" + artist + "|" + album;
-            if (!_books.ContainsKey(s))
-            {
-                _books.Add(s, new List<TrackBase>());
-            }
-            _books[s].Add(t);
         }
 
         #endregion
