@@ -27,21 +27,10 @@ namespace PlistCS
                 }
                 return result;
             }
-            NSArray array = o as NSArray;
-            if (array != null)
+            if (o is NSArray || o is NSSet)
             {
                 List<object> result = new List<object>();
-                foreach (NSObject item in array)
-                {
-                    result.Add(ToObject(item));
-                }
-                return result;
-            }
-            NSSet set = o as NSSet;
-            if (set != null)
-            {
-                List<object> result = new List<object>();
-                foreach (NSObject item in set)
+                foreach (NSObject item in (System.Collections.IEnumerable)o)
                 {
                     result.Add(ToObject(item));
                 }
