@@ -40,11 +40,8 @@ namespace JcControl
         public static string FilterFilename(string name)
         {
             if (string.IsNullOrEmpty(name)) return string.Empty;
-            foreach (char c in Path.GetInvalidFileNameChars())
-            {
-                name = name.Replace(c, '_');
-            }
-            foreach (char c in "\\/:*?\"<>|")
+            // Windows' reserved characters too, where this machine's list is shorter
+            foreach (char c in new string(Path.GetInvalidFileNameChars()) + "\\/:*?\"<>|")
             {
                 name = name.Replace(c, '_');
             }
