@@ -100,7 +100,7 @@ namespace Tests
                 TrackXml(12, NewFile("c.m4a"), "Beta", "Ann", "Rock"),
                 TrackXml(13, NewFile("v.m4v"), "Gamma", "Cy", "Film"),
                 TrackXml(14, "http://127.0.0.1/radio", "", "", "", "ITTrackKindURL"),
-                "<playlist id='20' name='Mix' tracks='10 12'/>");
+                "<playlist id='20' name='Mix' tracks='12 10'/>");
             var it = new iTunes();
 
             Assert.Equal(5, it.LibraryPlaylist.Tracks.Count);
@@ -108,7 +108,12 @@ namespace Tests
             Assert.IsType<UrlTrack>(it.Tracks.ItemByName("t14"));
             Assert.Equal(new[] { "Library", "Music", "Movies", "Mix" }, Names(it.Playlists));
             Assert.IsType<LibraryPlaylist>(it.Playlists[0]);
-            Assert.Equal(new[] { "t10", "t12" }, Names(it.Playlists.ItemByName("Mix").Tracks));
+            var mix = it.Playlists.ItemByName("Mix").Tracks;
+            Assert.Equal(new[] { "t12", "t10" }, Names(mix));
+            // Play order is the place within the collection asked.
+            Assert.Equal("t10", mix.ItemByPlayOrder(2)?.Name);
+            Assert.Equal(1, mix[0].PlayOrderIndex);
+            Assert.Null(mix.ItemByPlayOrder(3));
             Assert.Equal(new[] { "t10", "t11", "t12" }, Names(it.MusicPlaylist.Tracks));
             Assert.Equal(new[] { "t13" }, Names(it.MoviesPlaylist.Tracks));
 
@@ -170,12 +175,16 @@ namespace Tests
             folder.CreatePlaylist("Inner").AddTrack(b);
             folder.CreateFolder("Sub");
             it.CreatePlaylist("Gone").Delete();
+            var old = it.CreateFolder("Old");
+            old.CreateFolder("OldSub").CreatePlaylist("InOld");
+            old.Delete();
             it.LibraryPlaylist.AddFile(NewFile("c.mp3")).Tracks[0].Delete();
 
             var again = new iTunes();
             Assert.Equal(new[] { "a", "b" }, Names(again.Tracks));
             Assert.Equal(new[] { "b" }, Names(again.Playlists.ItemByName("Mix").Tracks));
             Assert.Null(again.Playlists.ItemByName("Gone"));
+            Assert.Null(again.Playlists.ItemByName("InOld"));
             Assert.Equal(new[] { "Mix", "Folder" }, Names(again.UserPlaylists));
             var children = again.UserPlaylists[1].Children;
             Assert.Equal(new[] { "Inner", "Sub" }, Names(children));

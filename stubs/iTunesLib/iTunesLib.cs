@@ -1,10 +1,10 @@
 // Stand-in for the desktop player's COM interop (iTunesLib): the player is a host program, so this
 // keeps a plain library of its own. Files added by path become file tracks named after the file;
 // the library playlist holds every track, the Music and Movies playlists the audio and video files
-// (by extension); user playlists and folders are kept with their parents. The library is written
-// to the XML file LibraryXMLPath names after each change, so a second application object sees the
-// same library. That path is the environment variable ITUNESLIB_LIBRARY_XML, by default
-// <ApplicationData>/iTunesLib/Library.xml.
+// (by extension); user playlists and folders are kept with their parents. Every application object
+// of the process works on the one library of that file, read once and written to the XML file
+// LibraryXMLPath names after each change. That path is the environment variable
+// ITUNESLIB_LIBRARY_XML, by default <ApplicationData>/iTunesLib/Library.xml.
 namespace iTunesLib
 {
     using System;
@@ -139,7 +139,7 @@ namespace iTunesLib
     }
 
     /// <summary>
-    /// The player's application object; every one of them works on the library file.
+    /// The player's application object; every one of them works on the same library.
     /// </summary>
     public class iTunesAppClass : iTunesApp, IITBrowserWindow
     {
@@ -148,7 +148,7 @@ namespace iTunesLib
 
         private static OnCOMCallsEnabledEventHandler _comCallsEnabled;
 
-        private readonly Library _library = new Library(Environment.GetEnvironmentVariable("ITUNESLIB_LIBRARY_XML")
+        private readonly Library _library = Library.Open(Environment.GetEnvironmentVariable("ITUNESLIB_LIBRARY_XML")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iTunesLib", "Library.xml"));
 
         public event OnCOMCallsDisabledEventHandler OnCOMCallsDisabledEvent
@@ -229,6 +229,9 @@ namespace iTunesLib
         // The library playlist, Music and Movies come first; only the user playlists are written.
         internal readonly List<Playlist> AllPlaylists = new List<Playlist>();
 
+        // The player is one program with one library: the libraries read, by file.
+        private static readonly Dictionary<string, Library> Opened = new Dictionary<string, Library>();
+
         private int _nextId;
 
         internal Library(string xmlPath)
@@ -270,6 +273,19 @@ namespace iTunesLib
             }
 
             _nextId = AllTracks.Select(t => t.Id).Concat(AllPlaylists.Select(p => p.playlistID)).Max() + 1;
+        }
+
+        internal static Library Open(string xmlPath)
+        {
+            lock (Opened)
+            {
+                if (!Opened.ContainsKey(xmlPath))
+                {
+                    Opened.Add(xmlPath, new Library(xmlPath));
+                }
+
+                return Opened[xmlPath];
+            }
         }
 
         public IITPlaylistCollection Playlists => this;
@@ -386,8 +402,25 @@ namespace iTunesLib
 
         public int Duration { get; set; }
 
-        // Tracks are played in library order.
-        public int PlayOrderIndex => _library.AllTracks.IndexOf(this) + 1;
+        // The collection the track was got from: it plays in that collection's order.
+        private Func<IEnumerable<Track>> _collection;
+
+        public int PlayOrderIndex => _collection().ToList().IndexOf(this) + 1;
+
+        /// <summary>
+        /// This track as got from a collection.
+        /// </summary>
+        internal Track In(Func<IEnumerable<Track>> collection)
+        {
+            var track = (Track)MemberwiseClone();
+            track._collection = collection;
+            return track;
+        }
+
+        // The same track got from different collections.
+        public override bool Equals(object obj) => (obj as Track)?.Id == Id;
+
+        public override int GetHashCode() => Id;
 
         /// <summary>
         /// Removes the track from the library and from every playlist.
@@ -461,8 +494,16 @@ namespace iTunesLib
             return Add((Track)iTrackToAdd);
         }
 
+        /// <summary>
+        /// Removes the playlist; a folder goes with everything in it.
+        /// </summary>
         public void Delete()
         {
+            foreach (var child in _library.AllPlaylists.Where(p => p.ParentId == playlistID).ToList())
+            {
+                child.Delete();
+            }
+
             _library.AllPlaylists.Remove(this);
             _library.Save();
         }
@@ -492,11 +533,13 @@ namespace iTunesLib
             _tracks = tracks;
         }
 
-        public IEnumerator GetEnumerator() => _tracks().GetEnumerator();
+        public IEnumerator GetEnumerator() => Tracks().GetEnumerator();
 
-        public IITTrack get_ItemByName(string name) => _tracks().FirstOrDefault(t => t.Name == name);
+        public IITTrack get_ItemByName(string name) => Tracks().FirstOrDefault(t => t.Name == name);
 
-        public IITTrack get_ItemByPlayOrder(int index) => _tracks().FirstOrDefault(t => t.PlayOrderIndex == index);
+        public IITTrack get_ItemByPlayOrder(int index) => Tracks().ElementAtOrDefault(index - 1);
+
+        private IEnumerable<Track> Tracks() => _tracks().Select(t => t.In(_tracks));
     }
 
     /// <summary>
