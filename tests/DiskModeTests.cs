@@ -227,18 +227,26 @@ namespace Tests
         [Fact]
         public void ExportedFilesJoinTheDesktopLibraryAndItsPlaylists()
         {
+            string library = Environment.GetEnvironmentVariable("ITUNESLIB_LIBRARY_XML");
             using (PlayerFolder folder = new PlayerFolder())
             using (PlayerFolder pc = new PlayerFolder())
             {
                 Environment.SetEnvironmentVariable("ITUNESLIB_LIBRARY_XML", pc.Root + "Library.xml");
-                TrackDatabaseBase db = MediaLibraryPlayer(folder, true).TrackDatabase;
-                ExportResult result = new ExportResult();
-                Assert.True(db.ExportPlaylists(pc.Root + "out", db.Playlists, -1, new iTunesCom.iTunes(), result));
+                try
+                {
+                    TrackDatabaseBase db = MediaLibraryPlayer(folder, true).TrackDatabase;
+                    ExportResult result = new ExportResult();
+                    Assert.True(db.ExportPlaylists(pc.Root + "out", db.Playlists, -1, new iTunesCom.iTunes(), result));
 
-                iTunesCom.iTunes desktop = new iTunesCom.iTunes();
-                Assert.Equal(new[] { "Clip", "Song" }, desktop.Tracks.Cast<iTunesCom.Track>().Select(t => t.Name).OrderBy(n => n));
-                iTunesCom.Playlist road = desktop.Playlists.ItemByName("Road");
-                Assert.Equal(2, road.Tracks.Count);
+                    iTunesCom.iTunes desktop = new iTunesCom.iTunes();
+                    Assert.Equal(new[] { "Clip", "Song" }, desktop.Tracks.Cast<iTunesCom.Track>().Select(t => t.Name).OrderBy(n => n));
+                    iTunesCom.Playlist road = desktop.Playlists.ItemByName("Road");
+                    Assert.Equal(2, road.Tracks.Count);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("ITUNESLIB_LIBRARY_XML", library);
+                }
             }
         }
 

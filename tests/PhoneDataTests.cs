@@ -45,9 +45,6 @@ namespace Tests
             foreach (string setting in new[] { "IPOD_PHONE_ROOT", "IPOD_PHONE_JAILBREAK", "IPOD_PHONE_SERIAL" })
                 Environment.SetEnvironmentVariable(setting, null);
             Environment.SetEnvironmentVariable("PATH", _path);
-            string backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Apple Computer", "MobileSync", "Backup", _serial);
-            if (Directory.Exists(backup))
-                Directory.Delete(backup, true);
             if (_templates != null)
                 File.Delete(_templates);
             _folder.Dispose();

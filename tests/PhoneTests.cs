@@ -316,7 +316,6 @@ namespace Tests
             Put("private/var/mobile/Library/CallHistory/call_history.db", new byte[] { 3 });
             Directory.CreateDirectory(Path.Combine(Root, MediaDir));
             string path = Environment.GetEnvironmentVariable("PATH");
-            string backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Apple Computer", "MobileSync", "Backup", "5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5ee5");
             try
             {
                 // Backup starts the program by its bare name: it is found on PATH
@@ -331,8 +330,6 @@ namespace Tests
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
-                if (Directory.Exists(backup))
-                    Directory.Delete(backup, true);
             }
         }
 

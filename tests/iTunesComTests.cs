@@ -11,10 +11,12 @@ using Xunit;
 
 namespace Tests
 {
-    // Every test gets its own player library file (ITUNESLIB_LIBRARY_XML) in its own folder.
+    // Every test gets its own player library file (ITUNESLIB_LIBRARY_XML) in its own folder; the
+    // setting is put back after it.
     public class iTunesComTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "itunescom-" + Guid.NewGuid().ToString("N"));
+        private readonly string _library = Environment.GetEnvironmentVariable("ITUNESLIB_LIBRARY_XML");
 
         public iTunesComTests()
         {
@@ -24,6 +26,7 @@ namespace Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("ITUNESLIB_LIBRARY_XML", _library);
             Directory.Delete(_dir, true);
         }
 
@@ -53,23 +56,14 @@ namespace Tests
             return items.Cast<object>().Select(o => o is Track ? ((Track)o).Name : ((Playlist)o).Name).ToArray();
         }
 
-        // Writes the player's preferences where DisableAutoSync looks, runs it and gives back the
-        // text it leaves; a file that was there before is put back.
+        // Writes the player's preferences where DisableAutoSync looks (in the test's own
+        // application data), runs it and gives back the text it leaves.
         private static string DisableAutoSync(string contents)
         {
-            var backup = File.Exists(PrefsPath) ? File.ReadAllBytes(PrefsPath) : null;
             Directory.CreateDirectory(Path.GetDirectoryName(PrefsPath));
-            try
-            {
-                File.WriteAllText(PrefsPath, contents);
-                iTunes.DisableAutoSync();
-                return File.ReadAllText(PrefsPath);
-            }
-            finally
-            {
-                if (backup != null) File.WriteAllBytes(PrefsPath, backup);
-                else File.Delete(PrefsPath);
-            }
+            File.WriteAllText(PrefsPath, contents);
+            iTunes.DisableAutoSync();
+            return File.ReadAllText(PrefsPath);
         }
 
         private static string Prefs(byte[] data, string key = "Preferences:130")
@@ -264,7 +258,6 @@ namespace Tests
 
             it.DumpDbFile();
             Assert.Equal(File.ReadAllText(LibraryXml), File.ReadAllText(dump));
-            File.Delete(dump);
         }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for iTunesMobileDevice.dll and CoreFoundation.dll, the phone library and its string
- * and date helpers that 002_IPod's MobileDevice.cs calls. No phone can be attached here, so this
+ * helpers that 002_IPod's MobileDevice.cs calls. No phone can be attached here, so this
  * plain stand-in serves one phone whose file system is a folder on this machine. Built by the
  * build as bin/libMobileDevice.so; Mono finds it through the dllmaps in IPod.dll.config.
  *
@@ -26,7 +26,6 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <sys/statvfs.h>
-#include <time.h>
 #include <unistd.h>
 
 /* ---- CoreFoundation: strings as MobileDevice.cs reads them (chars at offset 9, zero-ended) */
@@ -64,31 +63,6 @@ unsigned char CFStringGetCString(cfstring *str, char *buffer, int length, unsign
         return 0;
     memcpy(buffer, str->chars, n + 1);
     return 1;
-}
-
-typedef struct {
-    int32_t year;
-    int8_t month, day, hour, minute;
-    double second;
-} CFGregorianDate;
-
-/* Only the machine's own zone exists here. */
-static char local_zone;
-
-void *CFTimeZoneCopyDefault(void)
-{
-    return &local_zone;
-}
-
-CFGregorianDate CFAbsoluteTimeGetGregorianDate(double at, void *tz)
-{
-    (void)tz;
-    time_t t = (time_t)at + 978307200; /* seconds from 2001-01-01 UTC */
-    struct tm tm;
-    localtime_r(&t, &tm);
-    CFGregorianDate d = { tm.tm_year + 1900, tm.tm_mon + 1, tm.tm_mday, tm.tm_hour, tm.tm_min,
-                          tm.tm_sec + (at - (double)(time_t)at) };
-    return d;
 }
 
 /* ---- the phone ---------------------------------------------------------------------------- */
@@ -223,12 +197,6 @@ int AMRestoreRegisterForDeviceNotifications(void *dfu_connect, void *recovery_co
     return 0;
 }
 
-int AMRestoreModeDeviceCreate(unsigned int unknown0, int connection_id, unsigned int unknown1)
-{
-    (void)unknown0; (void)connection_id; (void)unknown1;
-    return 0;
-}
-
 int AMDeviceConnect(am_device *dev) { (void)dev; return 0; }
 int AMDeviceIsPaired(am_device *dev) { (void)dev; return 1; }
 int AMDeviceValidatePairing(am_device *dev) { (void)dev; return 0; }
@@ -236,12 +204,6 @@ int AMDeviceStartSession(am_device *dev) { (void)dev; return 0; }
 int AMDeviceStopSession(am_device *dev) { (void)dev; return 0; }
 int AMDeviceDisconnect(am_device *dev) { (void)dev; return 0; }
 int AMDevicePair(am_device *dev) { (void)dev; return 0; }
-int AMDeviceRetain(am_device *dev) { (void)dev; return 0; }
-
-int AMDeviceGetConnectionID(am_device *dev)
-{
-    return (int)((uintptr_t)dev & 0x7fffffff);
-}
 
 void *AMDeviceCopyDeviceIdentifier(am_device *dev)
 {

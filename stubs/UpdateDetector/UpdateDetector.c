@@ -5,7 +5,6 @@
  * there is no advertisement. Mono finds it through the dllmap in JcControl.dll.config.
  */
 #include <stdlib.h>
-#include <string.h>
 
 static int company_id;
 
