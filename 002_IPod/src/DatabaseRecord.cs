@@ -54,12 +54,7 @@ namespace IPod {
 
 		public override void Save (DatabaseRecord db, BinaryWriter writer)
 		{
-			MemoryStream ms = new MemoryStream ();
-			BinaryWriter child = new EndianBinaryWriter (ms, IsBE);
-			foreach (TrackDbRecord record in _datasets) {
-				record.Save (db, child);
-			}
-			child.Flush ();
+			MemoryStream ms = SaveChildren (db, _datasets);
 
 			WriteName (writer);
 			writer.Write (HeaderSize);

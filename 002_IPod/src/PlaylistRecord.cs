@@ -75,15 +75,7 @@ namespace IPod {
 				}
 			}
 
-			MemoryStream ms = new MemoryStream ();
-			BinaryWriter child = new EndianBinaryWriter (ms, IsBE);
-			foreach (DetailRecord detail in details) {
-				detail.Save (db, child);
-			}
-			foreach (PlaylistItemRecord item in _items) {
-				item.Save (db, child);
-			}
-			child.Flush ();
+			MemoryStream ms = SaveChildren (db, details, _items);
 
 			WriteName (writer);
 			writer.Write (HeaderSize);

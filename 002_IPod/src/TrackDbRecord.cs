@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 
 namespace IPod {
@@ -18,6 +19,20 @@ namespace IPod {
 			length = (int) ms.Length;
 			data = ms.GetBuffer ();
 			writer.Close ();
+		}
+
+		// The records written one after another, so that a parent can give their length before them
+		protected MemoryStream SaveChildren (DatabaseRecord db, params IEnumerable<TrackDbRecord>[] lists)
+		{
+			MemoryStream ms = new MemoryStream ();
+			BinaryWriter child = new EndianBinaryWriter (ms, IsBE);
+			foreach (IEnumerable<TrackDbRecord> list in lists) {
+				foreach (TrackDbRecord record in list) {
+					record.Save (db, child);
+				}
+			}
+			child.Flush ();
+			return ms;
 		}
 
 		public abstract void Save (DatabaseRecord db, BinaryWriter writer);

@@ -50,12 +50,7 @@ namespace IPod {
 
 		public override void Save (DatabaseRecord db, BinaryWriter writer)
 		{
-			MemoryStream ms = new MemoryStream ();
-			BinaryWriter child = new EndianBinaryWriter (ms, IsBE);
-			foreach (DetailRecord detail in _details) {
-				detail.Save (db, child);
-			}
-			child.Flush ();
+			MemoryStream ms = SaveChildren (db, _details);
 
 			WriteName (writer);
 			writer.Write (HeaderSize);
