@@ -232,6 +232,11 @@ namespace Tests
 
             var lines = Regex.Replace(Convert.ToBase64String(PrefsData(1)), ".{1,60}", "\n\t\t$0") + "\n\t\t";
             Assert.Equal("<plist>\n\t<key>Preferences:130</key>\n\t<data>" + lines + "</data>\n</plist>\n", after);
+
+            // Text outside ASCII is kept, and a file that gets shorter keeps nothing of its old end.
+            var named = "<plist>\n\t<key>Name</key>\n\t<string>Café Müller</string>\n\t<key>Preferences:130</key>\n\t<data>";
+            var indented = Regex.Replace(Convert.ToBase64String(PrefsData(0)), ".{1,60}", "\n\t\t\t\t$0");
+            Assert.Equal(named + lines + "</data>\n</plist>\n", DisableAutoSync(named + indented + "</data>\n</plist>\n"));
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace iTunesCom
 
             // Queries the player directly rather than the cache, and returns a new wrapper each
             // time.
-            var iTrack = _iTrackCollection.get_ItemByName(name);
+            var iTrack = _iTrackCollection?.get_ItemByName(name);
 
             if (iTrack != null)
             {
@@ -130,7 +130,7 @@ namespace iTunesCom
             _app.Wait();
 
             // Also bypasses the cache; the index is passed to the player unchanged.
-            var iTrack = _iTrackCollection.get_ItemByPlayOrder(index);
+            var iTrack = _iTrackCollection?.get_ItemByPlayOrder(index);
 
             if (iTrack != null)
             {

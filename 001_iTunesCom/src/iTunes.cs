@@ -221,11 +221,11 @@ namespace iTunesCom
                         contents = contents.Replace(data, encodedData);
 
                         // write to file
-                        using (var file = File.OpenWrite(path))
+                        using (var file = File.Create(path))
                         {
-                            // Written as ASCII through OpenWrite, which overwrites from the start
-                            // without truncating; a shorter result leaves old bytes at the end.
-                            var text = System.Text.Encoding.ASCII.GetBytes(contents);
+                            // Written as UTF-8, as read, into a file cut to the new length, so a
+                            // shorter result leaves no old bytes at the end.
+                            var text = System.Text.Encoding.UTF8.GetBytes(contents);
                             file.Write(text, 0, text.Length);
                         }
                     }
