@@ -101,6 +101,13 @@ namespace Tests
                 Cursor.Position = form.PointToScreen(new Point(390, 290));
                 Pump(10);
                 Assert.Contains("leave null 0", events);
+
+                // New values without Feb: its old bar is no longer hit before the next paint.
+                chart.Values = new Dictionary<string, double> { { "Mar", 50 } };
+                events.Clear();
+                Cursor.Position = chart.PointToScreen(new Point(ColumnCenter(1), 150));
+                Pump(10);
+                Assert.Contains("leave null 0", events);
             }
         }
 
@@ -124,6 +131,13 @@ namespace Tests
                 for (int column = 0; column < 4; column++)
                 {
                     Assert.False(IsBar(bmp, ColumnCenter(column), 50));
+                }
+
+                // A single Y key gives no range: the chart paints without bars.
+                chart.YAxis = new Dictionary<double, string> { { 0, "0" } };
+                using (Bitmap one = Paint(chart))
+                {
+                    Assert.False(IsBar(one, ColumnCenter(2), 190));
                 }
             }
         }

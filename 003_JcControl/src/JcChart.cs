@@ -273,6 +273,9 @@ namespace JcControl
             set
             {
                 this._values = value;
+                // The bars of the old values no longer stand for these, so none is hit until the
+                // next paint.
+                this._dictRect = null;
             }
         }
 
@@ -595,8 +598,8 @@ namespace JcControl
                             stringFormat2.Trimming = StringTrimming.Character;
                             // Y keys mark grid lines, not rows, so Count keys give Count - 1 gaps.
                             // For example, a plot height of 200 with 5 keys gives 50 pixels per
-                            // gap.
-                            num4 = rectangle.Height / ( this._yAxis.Count - 1 );
+                            // gap. A single key counts as one gap.
+                            num4 = rectangle.Height / Math.Max(this._yAxis.Count - 1, 1);
                             int num7 = 0;
                             foreach (double current2 in this._yAxis.Keys)
                             {
@@ -701,8 +704,8 @@ namespace JcControl
             if (!string.IsNullOrEmpty(text))
             {
                 string xAxis = text;
-                // Any key in the hit map was taken from Values at the last paint, so this lookup
-                // depends on Values not having changed since then.
+                // Any key in the hit map was taken from Values at the last paint, and setting
+                // Values clears the map.
                 double yAxis = (double)this._values[text];
                 this.OnChartHover(xAxis, yAxis);
                 return;
