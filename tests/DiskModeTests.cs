@@ -62,8 +62,11 @@ namespace Tests
                 using (PlayerFolder folder = new PlayerFolder())
                 {
                     IPodDevice player = MediaLibraryPlayer(folder, newer);
+                    // an item without its item_extra row is left out by both readers
+                    PlayerFolder.Sql(folder.Root + "iPod_Control/iTunes/MediaLibrary.sqlitedb", "insert into item values (6, 1, 6, 6, 6)");
                     TrackDatabaseBase db = player.TrackDatabase;
                     Assert.IsType(newer ? typeof(Sqlite5TrackDatabase) : typeof(Sqlite7TrackDatabase), db);
+                    Assert.Equal(6, db.Tracks.Count);
                     Assert.Equal("My Player", player.Name);
                     Assert.Equal("My Player(" + folder.Root + ")", player.ToString());
 
@@ -264,6 +267,11 @@ namespace Tests
                 string zip = pc.Root + "Unknown Album/Story.epub";
                 Assert.True(File.Exists(zip));
                 Assert.Equal(1, result.Books);
+                // without overwrite the device's copies keep an existing file
+                string content = folder.Root + "Books/Story.epub/content.xhtml";
+                Assert.Throws<IOException>(() => player.Export(content, zip, false, 0, 100, null));
+                Assert.Throws<IOException>(() => player.Import(zip, content, false, 0, 100, null));
+                Assert.Equal("<p>once</p>", File.ReadAllText(content));
                 using (var z = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip))
                 {
                     Assert.NotNull(z.GetEntry("content.xhtml"));

@@ -406,9 +406,9 @@ namespace Tests
 
             Assert.Equal(new[] {
                 "BEGIN:VCARD", "VERSION:3.0", "N:;;;;", "FN:Acme", "ORG:Acme;", "NOTE:a\\nb",
-                "item1.ADR;TYPE=HOME:;;1 Road\\nFlat 2;Town;;99;Land", "item1.X-ABADR=xl",
-                "item2.ADR;TYPE=WORK:;;1 Road\\nFlat 2;Town;;99;Land", "item2.X-ABADR=xl",
-                "item3.ADR;TYPE=HOME:;;1 Road\\nFlat 2;Town;;99;Land", "item3.X-ABLabel:Cottage", "item3.X-ABADR=xl",
+                "item1.ADR;TYPE=HOME:;;1 Road\\nFlat 2;Town;;99;Land", "item1.X-ABADR:xl",
+                "item2.ADR;TYPE=WORK:;;1 Road\\nFlat 2;Town;;99;Land", "item2.X-ABADR:xl",
+                "item3.ADR;TYPE=HOME:;;1 Road\\nFlat 2;Town;;99;Land", "item3.X-ABLabel:Cottage", "item3.X-ABADR:xl",
                 "TEL;TYPE=HOME:1", "TEL;TYPE=WORK:1", "TEL;TYPE=HOME;TYPE=FAX:1", "TEL;TYPE=CELL:1", "TEL;TYPE=PAGER:1", "TEL;TYPE=WORK;TYPE=FAX:1",
                 "TEL;TYPE=MAIN:1", "item4.TEL:1", "item4.X-ABLabel:iPhone",
                 "EMAIL;TYPE=INTERNET;TYPE=HOME:e", "URL;TYPE=HOME:u", "X-JABBER;TYPE=HOME:jo",

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 using IPod;
@@ -43,6 +44,9 @@ namespace Tests
         }
 
         private string Root => _phone.Root;
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string path);
 
         private void OnConnected(object sender, DeviceEventArgs e) { lock (_connected) _connected.Add(e.Device); }
         private void OnDisconnected(object sender, DeviceEventArgs e) { lock (_connected) _disconnected.Add(e.Device); }
@@ -201,6 +205,11 @@ namespace Tests
             Assert.False(phone.Export("/Big.bin", Path.Combine(_out, "Big3.bin"), true, 0, 100, null));
             Assert.Equal(new[] { 36.666667, 50, 66.666667 }, exported.Select(p => Math.Round(p, 6)));
             Assert.Equal(new[] { 66.666667, 100 }, imported.Select(p => Math.Round(p, 6)));
+            // without overwrite an existing file is kept
+            Assert.Throws<IOException>(() => phone.Export("/Big.bin", Path.Combine(_out, "a.txt"), false, 0, 100, null));
+            Assert.Equal("ABC", File.ReadAllText(Path.Combine(_out, "a.txt")));
+            Assert.Throws<IOException>(() => phone.Import(Path.Combine(_out, "Big.bin"), "/Notes/in.txt", false, 0, 100, null));
+            Assert.Equal("ABC", File.ReadAllText(Path.Combine(media, "Notes/in.txt")));
 
             Exception missing = Record.Exception(() => phone.OpenRead("/Notes/none.txt"));
             Assert.True(phone.IgnoreException(missing));
@@ -218,8 +227,12 @@ namespace Tests
             Assert.False(Directory.Exists(Path.Combine(media, "Made")));
             phone.DeleteDirectory("/Notes");
             Assert.True(Directory.Exists(Path.Combine(media, "Notes")));
+            // a link in the folder goes with it, the folder it points to stays
+            Put(MediaDir + "/Keep/k.txt");
+            Assert.Equal(0, symlink("../Keep", Path.Combine(media, "Notes/link")));
             phone.DeleteDirectory("/Notes", true);
             Assert.False(Directory.Exists(Path.Combine(media, "Notes")));
+            Assert.True(File.Exists(Path.Combine(media, "Keep/k.txt")));
 
             Assert.Equal("/", phone.GetRootPath(DiskMode.Advanced, "Export"));
             Assert.Equal("/Export", phone.GetRootPath(DiskMode.Normal, "Export"));
@@ -237,16 +250,20 @@ namespace Tests
             Jpeg(MediaDir + "/PhotoData/100APPLE/IMG_0004.JPG", 150, 100);
             Put(MediaDir + "/DCIM/100APPLE/notes.txt");
             Jpeg(MediaDir + "/DCIM/.MISC/IMG_0009.JPG", 10, 10);
+            // a video whose preview frame is no image gets no preview
+            Put(MediaDir + "/DCIM/100APPLE/IMG_0005.MOV");
+            Put(MediaDir + "/DCIM/100APPLE/.MISC/IMG_0005.JPG");
             IPhoneDevice phone = Connect();
 
             Assert.True(phone.IsSupportCameraRoll());
             string[] files = phone.CameraRoll.OrderBy(f => f).ToArray();
-            Assert.Equal(new[] { "/DCIM/100APPLE/IMG_0001.JPG", "/DCIM/100APPLE/IMG_0002.PNG", "/DCIM/100APPLE/IMG_0003.MOV", "/DCIM/100APPLE/IMG_0004.MOV" }, files);
+            Assert.Equal(new[] { "/DCIM/100APPLE/IMG_0001.JPG", "/DCIM/100APPLE/IMG_0002.PNG", "/DCIM/100APPLE/IMG_0003.MOV", "/DCIM/100APPLE/IMG_0004.MOV", "/DCIM/100APPLE/IMG_0005.MOV" }, files);
 
             List<double> loaded = new List<double>();
             phone.LoadCameraRollProgress += (s, e) => loaded.Add(e.Percent);
             Assert.True(phone.LoadCameraRollSmallPhotos());
-            Assert.Equal(new[] { 0.25, 0.5, 0.75, 1 }, loaded);
+            Assert.Equal(new[] { 0.2, 0.4, 0.6, 0.8, 1 }, loaded);
+            phone.LoadCameraRollSmallPhotos(files[4]);
             Assert.Equal(4, phone.LoadedCameraRoll.Count);
             Assert.Equal(new Size(320, 240), phone.CameraRollSmallPhotos[files[0]].Size);
             Assert.Equal(new Size(160, 320), phone.CameraRollSmallPhotos[files[1]].Size);

@@ -393,6 +393,7 @@ namespace IPod
                     }
 
                     Dictionary<string, object> dict = Plist.readPlist(temp) as Dictionary<string, object>;
+                    File.Delete(temp);
                     if (dict != null)
                     {
                         foreach (string k in dict.Keys)
@@ -458,6 +459,7 @@ namespace IPod
                             }
 
                             Dictionary<string, object> dict = Plist.readPlist(temp) as Dictionary<string, object>;
+                            File.Delete(temp);
                             if (dict != null && dict.ContainsKey("personNameOrdering"))
                             {
                                 _personNameOrdering = (int)dict["personNameOrdering"];
@@ -1093,6 +1095,7 @@ namespace IPod
                 string temp = Path.GetTempFileName();
                 p.Image.Save(temp);
                 contact.AddPicture(temp);
+                File.Delete(temp);
             }
             contact.Categories = p.Categories;
             contact.Body = p.Note;

@@ -63,7 +63,8 @@ namespace IPod {
 
 					if (len < 0 || len > data.Length - 28)
 						throw new InvalidDataException ("String length exceeds the record size");
-					Value = _encoding.GetString (data, 28, (int) len);
+					// a big-endian database holds its strings in UTF-8, as Save writes them
+					Value = IsBE ? System.Text.Encoding.UTF8.GetString (data, 28, len) : _encoding.GetString (data, 28, (int) len);
 				}
 			} else {
 				if (Type == DetailType.LibraryIndex || Type == DetailType.LibraryIndex2) {

@@ -738,25 +738,34 @@ namespace IPod
                         }
                         if (FileExists(source))
                         {
-                            using (global::System.IO.Stream stream = OpenRead(source))
+                            // A preview frame that cannot be read or decoded gives no preview, as
+                            // for a still.
+                            try
                             {
-                                Image img = Image.FromStream(stream);
+                                using (global::System.IO.Stream stream = OpenRead(source))
+                                {
+                                    Image img = Image.FromStream(stream);
 
-                                // draw an additional icon version for movie reveal
-                                Graphics g = Graphics.FromImage(img);
-                                // The icon is drawn at full size in the bottom right corner,
-                                // before the image is shrunk, so it scales down along with the
-                                // picture.
-                                g.DrawImage(QuickTimeIcon, img.Width - QuickTimeIcon.Width, img.Height - QuickTimeIcon.Height); 
+                                    // draw an additional icon version for movie reveal
+                                    Graphics g = Graphics.FromImage(img);
+                                    // The icon is drawn at full size in the bottom right corner,
+                                    // before the image is shrunk, so it scales down along with the
+                                    // picture.
+                                    g.DrawImage(QuickTimeIcon, img.Width - QuickTimeIcon.Width, img.Height - QuickTimeIcon.Height); 
+                                    g.Dispose();
 
-                                Image thumb = GetThumbnail(img);
-                                thumb.Tag = file;
-                                // The indexer overwrites an earlier preview, but Add throws when
-                                // the file is already in _loadedCameraRoll. For videos, that
-                                // exception is not caught here. For stills, the empty catch
-                                // swallows it.
-                                _cameraRollSmallPhotos[file] = thumb;
-                                _loadedCameraRoll.Add(file, null);
+                                    Image thumb = GetThumbnail(img);
+                                    img.Dispose();
+                                    thumb.Tag = file;
+                                    // The indexer overwrites an earlier preview, but Add throws
+                                    // when the file is already in _loadedCameraRoll, and the empty
+                                    // catch swallows it.
+                                    _cameraRollSmallPhotos[file] = thumb;
+                                    _loadedCameraRoll.Add(file, null);
+                                }
+                            }
+                            catch
+                            {
                             }
                         }
                     }
@@ -770,6 +779,7 @@ namespace IPod
                             {
                                 Image img = Image.FromStream(stream);
                                 Image thumb = GetThumbnail(img);
+                                img.Dispose();
                                 thumb.Tag = file;
                                 _cameraRollSmallPhotos[file] = thumb;
                                 _loadedCameraRoll.Add(file, null);
@@ -816,18 +826,26 @@ namespace IPod
                         }
                         if (FileExists(source))
                         {
-                            using (global::System.IO.Stream stream = OpenRead(source))
+                            try
                             {
-                                Image img = Image.FromStream(stream);
+                                using (global::System.IO.Stream stream = OpenRead(source))
+                                {
+                                    Image img = Image.FromStream(stream);
 
-                                // draw an additional icon version for movie reveal
-                                Graphics g = Graphics.FromImage(img);
-                                g.DrawImage(QuickTimeIcon, img.Width - QuickTimeIcon.Width, img.Height - QuickTimeIcon.Height); 
+                                    // draw an additional icon version for movie reveal
+                                    Graphics g = Graphics.FromImage(img);
+                                    g.DrawImage(QuickTimeIcon, img.Width - QuickTimeIcon.Width, img.Height - QuickTimeIcon.Height); 
+                                    g.Dispose();
 
-                                Image thumb = GetThumbnail(img);
-                                thumb.Tag = file;
-                                _cameraRollSmallPhotos[file] = thumb;
-                                _loadedCameraRoll.Add(file, null);
+                                    Image thumb = GetThumbnail(img);
+                                    img.Dispose();
+                                    thumb.Tag = file;
+                                    _cameraRollSmallPhotos[file] = thumb;
+                                    _loadedCameraRoll.Add(file, null);
+                                }
+                            }
+                            catch
+                            {
                             }
                         }
                     }
@@ -839,6 +857,7 @@ namespace IPod
                             {
                                 Image img = Image.FromStream(stream);
                                 Image thumb = GetThumbnail(img);
+                                img.Dispose();
                                 thumb.Tag = file;
                                 _cameraRollSmallPhotos[file] = thumb;
                                 _loadedCameraRoll.Add(file, null);

@@ -155,7 +155,7 @@ namespace IPod
                     sb.AppendLine(String.Format("item{0}.ADR;TYPE=HOME:{1};{2};{3};{4};{5};{6};{7}", itemIndex, "", "",
                                                 GetEntry("Street").Replace("\r", "\\r").Replace("\n", "\\n"), GetEntry("City"), GetEntry("State"), GetEntry("ZIP"),
                                                 GetEntry("Country")));
-                    sb.AppendLine(String.Format("item{0}.X-ABADR={1}", itemIndex, GetEntry("CountryCode")));
+                    sb.AppendLine(String.Format("item{0}.X-ABADR:{1}", itemIndex, GetEntry("CountryCode")));
                     itemIndex++;
                 }
                 else if (Label == "_$!<Work>!$_")
@@ -163,7 +163,7 @@ namespace IPod
                     sb.AppendLine(String.Format("item{0}.ADR;TYPE=WORK:{1};{2};{3};{4};{5};{6};{7}", itemIndex, "", "",
                                                 GetEntry("Street").Replace("\r", "\\r").Replace("\n", "\\n"), GetEntry("City"), GetEntry("State"), GetEntry("ZIP"),
                                                 GetEntry("Country")));
-                    sb.AppendLine(String.Format("item{0}.X-ABADR={1}", itemIndex, GetEntry("CountryCode")));
+                    sb.AppendLine(String.Format("item{0}.X-ABADR:{1}", itemIndex, GetEntry("CountryCode")));
                     itemIndex++;
                 }
                 else
@@ -174,7 +174,7 @@ namespace IPod
                                                 GetEntry("Street").Replace("\r", "\\r").Replace("\n", "\\n"), GetEntry("City"), GetEntry("State"), GetEntry("ZIP"),
                                                 GetEntry("Country")));
                     sb.AppendLine(String.Format("item{0}.X-ABLabel:{1}", itemIndex, Label));
-                    sb.AppendLine(String.Format("item{0}.X-ABADR={1}", itemIndex, GetEntry("CountryCode")));
+                    sb.AppendLine(String.Format("item{0}.X-ABADR:{1}", itemIndex, GetEntry("CountryCode")));
                     itemIndex++;
                 }
             }

@@ -248,6 +248,7 @@ namespace IPod
                 Thumbnail t = photo.Thumbnails[photo.Thumbnails.Count - 1];
                 Bitmap bmp = ithmb.Convert(t.CorrelationId, t.File, t.Offset, t.Size, t.Width, t.Height);
                 bmp.Save(filePath, ImageFormat.Jpeg);
+                bmp.Dispose();
                 result.Photos++;
             }
             return true;

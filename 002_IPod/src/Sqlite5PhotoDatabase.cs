@@ -363,6 +363,7 @@ namespace IPod
                 // The result has only the thumbnail cache's resolution, not the full-size picture.
                 Bitmap bmp = ithmb.Convert(_largeFile, p.ThumbnailIndex);
                 bmp.Save(filePath, ImageFormat.Jpeg);
+                bmp.Dispose();
                 result.Photos++;
             }
             return true;

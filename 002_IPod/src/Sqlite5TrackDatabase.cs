@@ -137,12 +137,16 @@ namespace IPod
 						while (reader.Read())
 						{
 							long itemPid = Convert.ToInt64(reader["item_pid"]);
+							// An item without its item_extra row has no location, and is skipped
+							// like any item without one.
+							if (reader["location"] is DBNull)
+							{
+								continue;
+							}
 
 							TrackBase track = new TrackBase();
 							track.Title = Convert.ToString(reader["title"]);
-							// Any nonzero value counts as a podcast. A null is_podcast column
-							// makes Convert.ToInt32 return zero, so a missing value reads as
-							// false.
+							// Any nonzero value counts as a podcast.
 							track.IsPodcast = Convert.ToInt32(reader["is_podcast"]) == 0 ? false : true;
 							track.Type = ToMediaType(Convert.ToInt32(reader["media_kind"]));
 							track.Album = Convert.ToString(reader["album"]);
@@ -297,6 +301,7 @@ namespace IPod
 				string temp = Path.GetTempFileName();
 				_device.CopyOut(RingtonesPListPath, temp, true);
 				Dictionary<string, object> dic = PlistCS.Plist.readPlist(temp) as Dictionary<string, object>;
+				File.Delete(temp);
 				if (dic != null)
 				{
 					foreach (string key in dic.Keys)
@@ -321,7 +326,7 @@ namespace IPod
 									info2.Duration = new TimeSpan(0, 0, 0, ms / 1000, ms % 1000);
 									// The path is built from the dictionary key, giving
 									// ControlPath + "Ringtones" + separator + the file name.
-									info2.FilePath = string.Format("{0}{1}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar, "Ringtones", filename);
+									info2.FilePath = string.Format("{0}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar, "Ringtones", filename);
 									_tracks.Add(info2);
 								}
 							}

@@ -104,6 +104,12 @@ namespace IPod
 						while (reader.Read())
 						{
 							long pid = Convert.ToInt64(reader["item_pid"]);
+							// An item without its item_extra row has no location, and is dropped
+							// like any item without one.
+							if (reader["location"] is DBNull)
+							{
+								continue;
+							}
 							TrackBase track = new TrackBase();
 							track.Title = Convert.ToString(reader["title"]);
 							track.Type = ToMediaType(Convert.ToInt32(reader["media_kind"]));
@@ -235,6 +241,7 @@ namespace IPod
 				string tempPlist = Path.GetTempFileName();
 				_device.CopyOut(RingtonesPListPath, tempPlist, true);
 				Dictionary<string, object> root = PlistCS.Plist.readPlist(tempPlist) as Dictionary<string, object>;
+				File.Delete(tempPlist);
 				if (root != null)
 				{
 					foreach (string o1 in root.Keys)
@@ -256,7 +263,7 @@ namespace IPod
 									// Total Time is in milliseconds, e.g. 32500 gives 32 s 500 ms.
 									// A missing value gives zero.
 									track.Duration = new TimeSpan(0, 0, 0, totalTime / 1000, totalTime % 1000);
-									track.FilePath = string.Format("{0}{1}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar,
+									track.FilePath = string.Format("{0}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar,
 										"Ringtones", o2);
 									_tracks.Add(track);
 								}

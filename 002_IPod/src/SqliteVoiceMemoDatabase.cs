@@ -57,8 +57,7 @@ namespace IPod
 			if (_device.FileExists(RecordingsPath) &&
 				_device.GetFileSize(RecordingsPath) > 0)
 			{
-				// The recording database is read from a local temporary copy. That file is not
-				// deleted afterwards.
+				// The recording database is read from a local temporary copy, deleted afterwards.
 				string temp = Path.GetTempFileName();
 				_device.CopyOut(RecordingsPath, temp, true);
 
@@ -73,9 +72,8 @@ namespace IPod
 						{
 							TrackBase memo = new TrackBase();
 
-							// GetDouble throws on a null ZDATE, so a record with no date ends the
-							// whole load.
-							DateTime date = Utility.SqliteTimestampToDateTime(reader.GetDouble(reader.GetOrdinal("ZDATE")));
+							// A null ZDATE counts as zero, the start of the device's time.
+							DateTime date = Utility.SqliteTimestampToDateTime(reader["ZDATE"] is DBNull ? 0 : reader.GetDouble(reader.GetOrdinal("ZDATE")));
 							memo.Title = date.ToString("g");
 
 							// ZDURATION is in seconds, and a null becomes zero. For example,
@@ -87,14 +85,15 @@ namespace IPod
 							string path = Convert.ToString(reader["ZPATH"]);
 							string filename = Path.GetFileName(path);
 							// Only the file name from ZPATH is kept, and the path is rebuilt under
-							// MountPoint with a hard-coded "/", not the device's separator
-							// character.
-							memo.FilePath = _device.MountPoint + "Recordings/" + filename;
+							// MountPoint with the device's separator character.
+							memo.FilePath = _device.MountPoint + "Recordings" + _device.DirectorySeparatorChar + filename;
 
 							_memos.Add(memo);
 						}
 					}
+					com.Dispose();
 				}
+				File.Delete(temp);
 			}
 		}
 	}

@@ -795,6 +795,8 @@ namespace IPod
 				
 				catch (Exception ex)
 				{
+					// The progress handler is removed here as well when the copy throws.
+					_device.ExportProgress -= new ProgressEventHandler(_device_ExportProgress);
 					JcUtility.Log("TrackDatabase.ExportTrack Exception:");
 					JcUtility.LogException(ex);
 					// If the device says an exception can be ignored, that track is skipped and

@@ -55,6 +55,12 @@ int CFStringGetLength(cfstring *str)
     return (int)strlen(str->chars);
 }
 
+/* A string handed out by a Copy call, released by its caller. */
+void CFRelease(cfstring *str)
+{
+    free(str);
+}
+
 unsigned char CFStringGetCString(cfstring *str, char *buffer, int length, unsigned int encoding)
 {
     (void)encoding; /* kept as UTF-8 bytes */

@@ -120,14 +120,16 @@ namespace IPod.IPhoneSupport
 		/// <summary>
 		/// The steps run in order: connect, pair if needed, validate pairing, start a session,
 		/// start the services, end the session, disconnect, then open AFC connections. Returns
-		/// false at the first failing step. A return code of 1 from AMDeviceConnect throws instead.
+		/// false at the first failing step, after ending the session and the connection it has
+		/// opened. No exception may leave here, as the caller is a native callback.
 		/// </summary>
 		private static bool ConnectToPhone(AMDevicePtr device, ref nint afc, ref nint afc2, ref string name)
 		{
 			int ret = MobileDevice.AMDeviceConnect(device);
 
+			// Phone in recovery mode, support not yet implemented
 			if (ret == 1)
-				throw new Exception("Phone in recovery mode, support not yet implemented");
+				return false;
 
 			if (ret != 0)
 				return false;
@@ -141,6 +143,7 @@ namespace IPod.IPhoneSupport
 				ret = MobileDevice.AMDevicePair(device);
 				if (ret != 0)
 				{
+					MobileDevice.AMDeviceDisconnect(device);
 					return false;
 				}
 			}
@@ -149,6 +152,7 @@ namespace IPod.IPhoneSupport
 			ret = MobileDevice.AMDeviceValidatePairing(device);
 			if (ret != 0)
 			{
+				MobileDevice.AMDeviceDisconnect(device);
 				return false;
 			}
 
@@ -156,6 +160,7 @@ namespace IPod.IPhoneSupport
 			ret = MobileDevice.AMDeviceStartSession(device);
 			if (ret != 0)
 			{
+				MobileDevice.AMDeviceDisconnect(device);
 				return false;
 			}
 
@@ -171,6 +176,8 @@ namespace IPod.IPhoneSupport
 			// continue.
 			if (afc == IntPtr.Zero && afc2 == IntPtr.Zero)
 			{
+				MobileDevice.AMDeviceStopSession(device);
+				MobileDevice.AMDeviceDisconnect(device);
 				return false;
 			}
 
@@ -471,11 +478,14 @@ namespace IPod.IPhoneSupport
 		/// </summary>
 		public override bool Export(string src, string dest, bool overwrite, double beginPercent, double endPercent, object obj)
 		{
+			if (!overwrite && File.Exists(dest))
+				throw new IOException(string.Format("The file {0} existed in computer!", dest));
+
 			double delta = endPercent - beginPercent;
 			using (Stream stream = OpenRead(src), fs = File.Create(dest))
 			{
 				byte[] buf = new byte[1048576];
-				int size = 0;
+				long size = 0;
 				while (size < stream.Length)
 				{
 					int read = stream.Read(buf, 0, buf.Length);
@@ -517,11 +527,14 @@ namespace IPod.IPhoneSupport
 		/// </summary>
 		public override bool Import(string src, string dest, bool overwrite, double beginPercent, double endPercent, object obj)
 		{
+			if (!overwrite && FileExists(dest))
+				throw new IOException(string.Format("The file {0} existed in iPhone!", dest));
+
 			double delta = endPercent - beginPercent;
 			using (Stream stream = File.OpenRead(src), os = OpenWrite(dest))
 			{
 				byte[] buf = new byte[1048576];
-				int size = 0;
+				long size = 0;
 				while (size < stream.Length)
 				{
 					int read = stream.Read(buf, 0, buf.Length);
@@ -797,6 +810,14 @@ namespace IPod.IPhoneSupport
 		private void InternalDeleteDirectory(string path)
 		{
 			string fullpath = this.FullPath(_currentDirectory, path);
+			// A link is removed itself; what it points to is left alone.
+			FileType type;
+			ulong size;
+			if (GetFileInfo(fullpath, out size, out type) && type == FileType.Link)
+			{
+				DeleteFile(fullpath);
+				return;
+			}
 			string[] files = GetFiles(path);
 			for (int i = 0; i < files.Length; i++)
 			{

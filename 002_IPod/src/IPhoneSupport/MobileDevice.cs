@@ -46,6 +46,7 @@ namespace IPod.IPhoneSupport {
 				if (!String.IsNullOrEmpty(AppleMobileDeviceSupportDir)) {
 					path += ";" + AppleMobileDeviceSupportDir;
 				}
+				hklm.Close();
 			}
 
 			// Reset to the root because hklm now holds the previous subkey or null.
@@ -64,6 +65,7 @@ namespace IPod.IPhoneSupport {
 					// affects the whole process, including how relative file paths resolve.
 					Environment.CurrentDirectory = AppleApplicationSupportDir;
 				}
+				hklm.Close();
 			}
 
 			// This changes Path only for this process and any process it starts afterwards, not
@@ -183,19 +185,28 @@ namespace IPod.IPhoneSupport {
 		[DllImport("msvcr71.dll", CallingConvention=CallingConvention.Cdecl)]
 		public unsafe static extern void *malloc(uint size);
 
+		[DllImport("msvcr71.dll", CallingConvention=CallingConvention.Cdecl)]
+		public unsafe static extern void free(void *ptr);
+
 		[DllImport(DllPath, EntryPoint="AMDeviceCopyValue", CallingConvention=CallingConvention.Cdecl)]
 		public static extern IntPtr AMDeviceCopyValue_Int(AMDevicePtr device, uint unknown, IntPtr cfstring);
 		public unsafe static string AMDeviceCopyValue(AMDevicePtr device, string name) {
 			// name goes through StringToCString, so characters outside ASCII arrive as '?'.
 			IntPtr ret = AMDeviceCopyValue_Int(device, 0, __CFStringMakeConstantString(StringToCString(name)));
 
+			// The length counts UTF-16 units, and each takes at most three bytes in UTF-8; the
+			// buffer's size is the size the copy is told it has.
 			uint chars = (uint) CFStringGetLength(ret);
-			sbyte *buffer = (sbyte *) malloc(chars + 1);
-			CFStringGetCString(ret, buffer, (int) (chars + 8 + 1), 134217984);
+			uint size = chars * 3 + 1;
+			sbyte *buffer = (sbyte *) malloc(size);
+			CFStringGetCString(ret, buffer, (int) size, 134217984);
 
 			// The native buffer is read back as a zero-terminated UTF-8 string.
 			UTF8Marshaler marshaler = new UTF8Marshaler();
-			return (string) marshaler.MarshalNativeToManaged(new IntPtr(buffer));
+			string value = (string) marshaler.MarshalNativeToManaged(new IntPtr(buffer));
+			free(buffer);
+			CFRelease(ret);
+			return value;
 		}
 
 		public static byte[] StringToCString(string value) {
@@ -320,6 +331,9 @@ namespace IPod.IPhoneSupport {
 
 		[DllImport(CoreFoundationDllPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int CFStringGetLength(IntPtr thisString);
+
+		[DllImport(CoreFoundationDllPath, CallingConvention = CallingConvention.Cdecl)]
+		public static extern void CFRelease(IntPtr cf);
 
 		[DllImport(CoreFoundationDllPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern byte CFStringGetCString(IntPtr thisString, IntPtr value, int length, uint format);

@@ -26,11 +26,17 @@ namespace IPod.iPodSupport
 		static void _t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			// Skips this tick while an earlier scan is still running, so a slow scan does not get
-			// a second one on top of it.
-			if (!_detecting)
+			// a second one on top of it. The flag is checked and set under a lock, as ticks can
+			// run on two pool threads at once.
+			lock (typeof(IPodDevice))
 			{
-				DetectDevice();
+				if (_detecting)
+				{
+					return;
+				}
+				_detecting = true;
 			}
+			DetectDevice();
 		}
 
 		public static void Uninit()
@@ -161,11 +167,12 @@ namespace IPod.iPodSupport
 		public override bool Export(string src, string dest, bool overwrite, double beginPercent, double endPercent, object obj)
 		{
 			double percent = endPercent - beginPercent;
+			// Without overwrite an existing destination is kept and the copy throws.
 			using (Stream src1 = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 8, FileOptions.Asynchronous))
-			using (Stream dest1 = File.Create(dest))
+			using (Stream dest1 = new FileStream(dest, overwrite ? FileMode.Create : FileMode.CreateNew))
 			{
 				byte[] buffer = new byte[1024 * 1024];
-				int offset = 0;
+				long offset = 0;
 				int index = 0;
 				while (offset < src1.Length)
 				{
@@ -205,10 +212,10 @@ namespace IPod.iPodSupport
 		{
 			double percent = endPercent - beginPercent;
 			using (Stream src1 = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 8, FileOptions.Asynchronous))
-			using (Stream dest1 = File.Create(dest))
+			using (Stream dest1 = new FileStream(dest, overwrite ? FileMode.Create : FileMode.CreateNew))
 			{
 				byte[] buffer = new byte[1024 * 1024];
-				int offset = 0;
+				long offset = 0;
 				int index = 0;
 				while (offset < src1.Length)
 				{
