@@ -709,6 +709,21 @@ namespace IPod
                     // with 4 files the reports are 0.25, 0.5, 0.75 and 1.0.
                     total++;
 
+                    LoadCameraRollSmallPhotos(file);
+                    if (!OnLoadCameraRollProgress(file, total / number)) return false;
+                }
+            }
+            return true;
+        }
+        
+        /// <summary>
+        /// Builds the preview of one camera roll entry; the loop above calls it for each. It
+        /// reports no progress and returns nothing. A null file does nothing.
+        /// </summary>
+        public void LoadCameraRollSmallPhotos(string file)
+        {
+                if (file != null)
+                {
                     if (file.EndsWith(".mov", StringComparison.CurrentCultureIgnoreCase))
                     {
                         // if video, we will find there is a JPG file with same base but with MISC subdir that indicates the first frame 
@@ -773,84 +788,6 @@ namespace IPod
                     {
                         // A still that cannot be read or decoded gets no preview, and the loop
                         // moves on.
-                        try
-                        {
-                            using (global::System.IO.Stream stream = OpenRead(file))
-                            {
-                                Image img = Image.FromStream(stream);
-                                Image thumb = GetThumbnail(img);
-                                img.Dispose();
-                                thumb.Tag = file;
-                                _cameraRollSmallPhotos[file] = thumb;
-                                _loadedCameraRoll.Add(file, null);
-                            }
-                        }
-                        catch
-                        {
-                        }
-                    }
-                    if (!OnLoadCameraRollProgress(file, total / number)) return false;
-                }
-            }
-            return true;
-        }
-        
-        /// <summary>
-        /// Single-file version of the loop above. It has the same lookup and the same duplicate
-        /// rules, but reports no progress and returns nothing. A null file does nothing.
-        /// </summary>
-        public void LoadCameraRollSmallPhotos(string file)
-        {
-                if (file != null)
-                {
-                    if (file.EndsWith(".mov", StringComparison.CurrentCultureIgnoreCase))
-                    {
-                        // if video, we will find there is a JPG file with same base but with MISC subdir that indicates the first frame 
-                        // of this video file in iPhone 4/3GS fashion
-                        // <mountpoint>\DCIM\xxxAPPLE\.MISC\IMG_0375.JPG
-
-                        string dir = System.IO.Path.GetDirectoryName(file).Replace('\\', '/');
-                        string baseFile = System.IO.Path.GetFileNameWithoutExtension(file);
-                        string source = string.Format("{0}{1}.MISC{1}{2}", dir, DirectorySeparatorChar, baseFile) + ".JPG";
-                        if (!FileExists(source))
-                        {
-                            // try PhotoData\Thumbnails\DCIM\xxxAPPLE
-                            string dirName = System.IO.Path.GetFileName(dir);
-                            source = string.Format("{0}{1}{2}{1}{3}", PhotoDataPath, DirectorySeparatorChar, dirName, baseFile) + ".JPG";
-                        }
-                        if (!FileExists(source))
-                        {
-                            // try PhotoData\Metadata path for Version 2.50 thumbnail
-                            source = string.Format("{0}{1}{2}{3}{1}{4}", PhotoDataPath, DirectorySeparatorChar, "Metadata", dir, baseFile) + ".JPG";
-
-                        }
-                        if (FileExists(source))
-                        {
-                            try
-                            {
-                                using (global::System.IO.Stream stream = OpenRead(source))
-                                {
-                                    Image img = Image.FromStream(stream);
-
-                                    // draw an additional icon version for movie reveal
-                                    Graphics g = Graphics.FromImage(img);
-                                    g.DrawImage(QuickTimeIcon, img.Width - QuickTimeIcon.Width, img.Height - QuickTimeIcon.Height); 
-                                    g.Dispose();
-
-                                    Image thumb = GetThumbnail(img);
-                                    img.Dispose();
-                                    thumb.Tag = file;
-                                    _cameraRollSmallPhotos[file] = thumb;
-                                    _loadedCameraRoll.Add(file, null);
-                                }
-                            }
-                            catch
-                            {
-                            }
-                        }
-                    }
-                    else if (FileExists(file))
-                    {
                         try
                         {
                             using (global::System.IO.Stream stream = OpenRead(file))
