@@ -292,7 +292,7 @@ namespace Tests
                 IPodDevice player = folder.Player("iPod_Control");
                 Assert.False(player.IsSupportVoiceMemo());
                 DateTime when = new DateTime(2010, 5, 6, 7, 8, 0, DateTimeKind.Utc);
-                PlayerFolder.Sql(folder.Root + "Recordings/Recordings.db", "create table ZRECORDING (ZDATE real, ZDURATION real, ZPATH text);" +
+                PlayerFolder.Sql(folder.Root + "Recordings/Recordings.db", "create table ZRECORDING (ZDATE timestamp, ZDURATION real, ZPATH text);" +
                     "insert into ZRECORDING values (@p0, 12.345, '/var/mobile/Media/Recordings/20100506 070800.m4a'); insert into ZRECORDING values (@p0, null, 'x.m4a');", PlayerFolder.Timestamp(when));
                 Assert.True(player.IsSupportVoiceMemo());
                 TrackBase memo = player.VoiceMemoDatabase.Memos[0];

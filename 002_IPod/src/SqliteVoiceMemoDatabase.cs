@@ -73,7 +73,7 @@ namespace IPod
 							TrackBase memo = new TrackBase();
 
 							// A null ZDATE counts as zero, the start of the device's time.
-							DateTime date = Utility.SqliteTimestampToDateTime(reader["ZDATE"] is DBNull ? 0 : reader.GetDouble(reader.GetOrdinal("ZDATE")));
+							DateTime date = Utility.SqliteTimestampToDateTime(reader.IsDBNull(reader.GetOrdinal("ZDATE")) ? 0 : reader.GetDouble(reader.GetOrdinal("ZDATE")));
 							memo.Title = date.ToString("g");
 
 							// ZDURATION is in seconds, and a null becomes zero. For example,
