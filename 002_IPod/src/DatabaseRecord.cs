@@ -28,10 +28,10 @@ namespace IPod {
 			_header = ReadRecordBytes (reader, HeaderSize - 12);
 			_unknownOne = ToInt32 (_header, 0);
 			Version = ToInt32 (_header, 4);
-			int num = ToInt32 (_header, 8);
+			int datasetCount = ToInt32 (_header, 8);
 
 			_datasets.Clear ();
-			for (int i = 0; i < num; i++) {
+			for (int i = 0; i < datasetCount; i++) {
 				// the dataset's type decides: the others (podcasts, albums, ...) are kept as they are
 				long position = reader.BaseStream.Position;
 				int type = ToInt32 (ReadRecordBytes (reader, 16), 12);

@@ -8,7 +8,7 @@ namespace IPod {
 
 		int _unknownOne, _unknownTwo, _unknownThree;
 		byte[] _chapterData;
-		byte[] genericData;
+		byte[] _genericData;
 
 		public DetailType Type;
 		public IndexType IndexType;
@@ -38,7 +38,7 @@ namespace IPod {
 					Type != DetailType.AlbumListArtist && Type != DetailType.AlbumListAlbum && 
 					Type != DetailType.AlbumListPodcastUrl && Type != DetailType.AlbumListTitle
 					|| (int) Type == 0x20) {
-				genericData = data;
+				_genericData = data;
 				return;
 			}
 
@@ -64,7 +64,7 @@ namespace IPod {
 					if (len < 0 || len > data.Length - 28)
 						throw new InvalidDataException ("String length exceeds the record size");
 					// a big-endian database holds its strings in UTF-8, as Save writes them
-					Value = IsBE ? System.Text.Encoding.UTF8.GetString (data, 28, len) : _encoding.GetString (data, 28, (int) len);
+					Value = IsBE ? System.Text.Encoding.UTF8.GetString (data, 28, len) : _encoding.GetString (data, 28, len);
 				}
 			} else {
 				if (Type == DetailType.LibraryIndex || Type == DetailType.LibraryIndex2) {
@@ -81,10 +81,10 @@ namespace IPod {
 				Value = string.Empty;
 
 			WriteName (writer);
-			if (genericData != null) {
+			if (_genericData != null) {
 				writer.Write (HeaderSize);
 				writer.Write (TotalSize);
-				writer.Write (genericData);
+				writer.Write (_genericData);
 				return;
 			}
 			writer.Write (24); // header size

@@ -4,14 +4,14 @@ using System.IO;
 namespace IPod {
 	internal class PlaylistItemRecord : TrackDbRecord {
 		int _unknownOne, _unknownTwo;
-		DetailRecord _posrec;
+		DetailRecord _positionRecord;
 
 		public int TrackId;
 		public int Timestamp;
 
 		public int Position {
-			get { return _posrec.Position; }
-			set { _posrec.Position = value; }
+			get { return _positionRecord.Position; }
+			set { _positionRecord.Position = value; }
 		}
 
 		System.Collections.Generic.List<DetailRecord> _details = new System.Collections.Generic.List<DetailRecord>();
@@ -19,9 +19,9 @@ namespace IPod {
 		public PlaylistItemRecord (bool isbe) : base (isbe)
 		{ 
 			Name = "mhip";
-			_posrec = new DetailRecord (isbe);
-			_posrec.Type = DetailType.Misc;
-			_details.Add (_posrec);
+			_positionRecord = new DetailRecord (isbe);
+			_positionRecord.Type = DetailType.Misc;
+			_details.Add (_positionRecord);
 		}
 
 		public override void Read (DatabaseRecord db, BinaryReader reader)
@@ -40,7 +40,7 @@ namespace IPod {
 				detail.Read (db, reader);
 				_details.Add (detail);
 				if (detail.Type == DetailType.Misc)
-					_posrec = detail;
+					_positionRecord = detail;
 			}
 		}
 
@@ -49,13 +49,13 @@ namespace IPod {
 			int size = 0;
 			byte[] data = new byte[0];
 			foreach (DetailRecord d in _details) {
-				int l = 0;
-				byte[] m = null;
-				SaveChild (db, d, out m, out l);
-				size += l;
-				byte[] buffer = new byte[data.Length + l];
+				int length = 0;
+				byte[] bytes = null;
+				SaveChild (db, d, out bytes, out length);
+				size += length;
+				byte[] buffer = new byte[data.Length + length];
 				Array.Copy (data, 0, buffer, 0, data.Length);
-				Array.Copy (m, 0, buffer, data.Length, l);
+				Array.Copy (bytes, 0, buffer, data.Length, length);
 				data = buffer;
 			}
 
@@ -71,7 +71,7 @@ namespace IPod {
 			writer.Write (TrackId);
 			writer.Write (Timestamp);
 			writer.Write (new byte[8]);
-			writer.Write (data, 0, (int) size);
+			writer.Write (data, 0, size);
 		}
 	}
 }

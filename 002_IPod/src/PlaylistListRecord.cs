@@ -35,10 +35,10 @@ namespace IPod {
 		public override void Read (DatabaseRecord db, BinaryReader reader)
 		{
 			base.Read (db, reader);
-			int num = TotalSize;
+			int playlistCount = TotalSize;
 			ReadRecordBytes (reader, HeaderSize - 12);
 			_playlists.Clear ();
-			for (int i = 0; i < num; i++) {
+			for (int i = 0; i < playlistCount; i++) {
 				bool master = false;
 				if (i == 0)
 					master = true;

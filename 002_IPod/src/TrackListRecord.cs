@@ -19,10 +19,10 @@ namespace IPod {
 		public override void Read (DatabaseRecord db, BinaryReader reader)
 		{
 			base.Read (db, reader);
-			int num = TotalSize;
+			int trackCount = TotalSize;
 			ReadRecordBytes (reader, HeaderSize - 12);
 			_tracks.Clear ();
-			for (int i = 0; i < num; i++) {
+			for (int i = 0; i < trackCount; i++) {
 				TrackRecord record = new TrackRecord (IsBE);
 				record.Read (db, reader);
 				_tracks.Add (record);
