@@ -88,8 +88,8 @@ namespace IPod
 				string temp = Path.GetTempFileName();
 				_device.CopyOutSqlite(LibraryPath, temp, true);
 
-				Dictionary<long, TrackBase> dicTrack = new Dictionary<long, TrackBase>();
-				Dictionary<long, PlaylistBase> dicPlaylist = new Dictionary<long, PlaylistBase>();
+				Dictionary<long, TrackBase> tracks = new Dictionary<long, TrackBase>();
+				Dictionary<long, PlaylistBase> playlists = new Dictionary<long, PlaylistBase>();
 
 				using (SQLiteConnection conn = new SQLiteConnection(string.Format("data source=\"{0}\"", temp)))
 				{
@@ -107,17 +107,17 @@ namespace IPod
 						}
 					}
 
-					Dictionary<long, string> dic = new Dictionary<long, string>();
+					Dictionary<long, string> baseLocations = new Dictionary<long, string>();
 					com = new SQLiteCommand("select * from base_location", conn);
 					using (IDataReader reader = com.ExecuteReader())
 					{
 						while (reader.Read())
 						{
-							long baseLocation = Convert.ToInt64(reader["base_location_id"]);
+							long baseLocationId = Convert.ToInt64(reader["base_location_id"]);
 							string path = Convert.ToString(reader["path"]);
 							// Add throws on a duplicate base_location_id, and that ends the whole
 							// reload.
-							dic.Add(baseLocation, path);
+							baseLocations.Add(baseLocationId, path);
 						}
 					}
 
@@ -167,25 +167,25 @@ namespace IPod
 								track.Duration = new TimeSpan(0, 0, 0, 0, (int)ms);
 							}
 
-							long baseLocation = Convert.ToInt64(reader["base_location_id"]);
+							long baseLocationId = Convert.ToInt64(reader["base_location_id"]);
 							string location = Convert.ToString(reader["location"]);
 
 							// Items with no location are skipped entirely, so they never reach
-							// dicTrack and can never be added to a playlist.
+							// tracks and can never be added to a playlist.
 							if (!string.IsNullOrEmpty(location))
 							{
 								// A location is joined onto its base path only when the
 								// base_location_id is known. Otherwise the location is used on its
 								// own.
-								if (dic.ContainsKey(baseLocation))
+								if (baseLocations.ContainsKey(baseLocationId))
 								{
-									track.FilePath = GetFilesystemPath(dic[baseLocation] + _device.DirectorySeparatorChar + location);
+									track.FilePath = GetFilesystemPath(baseLocations[baseLocationId] + _device.DirectorySeparatorChar + location);
 								}
 								else
 								{
 									track.FilePath = GetFilesystemPath(location);
 								}
-								dicTrack.Add(itemPid, track);
+								tracks.Add(itemPid, track);
 								_tracks.Add(track);
 							}
 						}
@@ -209,7 +209,7 @@ namespace IPod
 							{
 								PlaylistBase pl = new PlaylistBase();
 								pl.Name = name;
-								dicPlaylist.Add(containerPid, pl);
+								playlists.Add(containerPid, pl);
 							}
 						}
 					}
@@ -232,14 +232,14 @@ namespace IPod
 									// Pids that point to skipped tracks or to unknown containers
 									// are ignored. A playlist is exposed only once it has at least
 									// one matched track, so empty playlists never show up.
-									if (dicTrack.ContainsKey(itemPid) && containerPid != _primaryContainerId && dicPlaylist.ContainsKey(containerPid))
+									if (tracks.ContainsKey(itemPid) && containerPid != _primaryContainerId && playlists.ContainsKey(containerPid))
 									{
-										if (!_playlists.Contains(dicPlaylist[containerPid]))
+										if (!_playlists.Contains(playlists[containerPid]))
 										{
-											_playlists.Add(dicPlaylist[containerPid]);
+											_playlists.Add(playlists[containerPid]);
 										}
-										dicTrack[itemPid].Playlists.Add(dicPlaylist[containerPid]);
-										dicPlaylist[containerPid].Tracks.Add(dicTrack[itemPid]);
+										tracks[itemPid].Playlists.Add(playlists[containerPid]);
+										playlists[containerPid].Tracks.Add(tracks[itemPid]);
 									}
 								}
 							}
@@ -300,13 +300,13 @@ namespace IPod
 			{
 				string temp = Path.GetTempFileName();
 				_device.CopyOut(RingtonesPListPath, temp, true);
-				Dictionary<string, object> dic = PlistCS.Plist.readPlist(temp) as Dictionary<string, object>;
+				Dictionary<string, object> root = PlistCS.Plist.readPlist(temp) as Dictionary<string, object>;
 				File.Delete(temp);
-				if (dic != null)
+				if (root != null)
 				{
-					foreach (string key in dic.Keys)
+					foreach (string key in root.Keys)
 					{
-						Dictionary<string, object> ringtones = dic[key] as Dictionary<string, object>;
+						Dictionary<string, object> ringtones = root[key] as Dictionary<string, object>;
 						if (ringtones != null)
 						{
 							foreach (string filename in ringtones.Keys)
@@ -315,19 +315,19 @@ namespace IPod
                                 Dictionary<string, object> info = ringtones[filename] as Dictionary<string, object>;
                                 if (info != null)
 								{
-									TrackBase info2 = new TrackBase();
-									info2.Type = MediaType.Ringtone;
+									TrackBase track = new TrackBase();
+									track.Type = MediaType.Ringtone;
 									// If Name is missing, an empty title is used. If Name is
 									// present but is not a string, the title becomes null.
-									info2.Title = info.ContainsKey("Name") ? info["Name"] as string : "";
+									track.Title = info.ContainsKey("Name") ? info["Name"] as string : "";
 									int ms = info.ContainsKey("Total Time") ? Convert.ToInt32(info["Total Time"]) : 0;
 									// Total Time is in milliseconds. For example, 30250 becomes 30
 									// s plus 250 ms.
-									info2.Duration = new TimeSpan(0, 0, 0, ms / 1000, ms % 1000);
+									track.Duration = new TimeSpan(0, 0, 0, ms / 1000, ms % 1000);
 									// The path is built from the dictionary key, giving
 									// ControlPath + "Ringtones" + separator + the file name.
-									info2.FilePath = string.Format("{0}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar, "Ringtones", filename);
-									_tracks.Add(info2);
+									track.FilePath = string.Format("{0}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar, "Ringtones", filename);
+									_tracks.Add(track);
 								}
 							}
 						}

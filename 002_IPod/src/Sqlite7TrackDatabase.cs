@@ -61,8 +61,8 @@ namespace IPod
 				// Queries a local temporary copy rather than the file on the device.
 				string tempDb = Path.GetTempFileName();
 				_device.CopyOutSqlite(LibraryPath, tempDb, true);
-				Dictionary<long, TrackBase> dict = new Dictionary<long, TrackBase>();
-				Dictionary<long, PlaylistBase> pldict = new Dictionary<long, PlaylistBase>();
+				Dictionary<long, TrackBase> tracks = new Dictionary<long, TrackBase>();
+				Dictionary<long, PlaylistBase> playlists = new Dictionary<long, PlaylistBase>();
 				using (SQLiteConnection conn = new SQLiteConnection(string.Format("data source=\"{0}\"", tempDb)))
 				{
 					conn.Open();
@@ -76,16 +76,16 @@ namespace IPod
 							_primaryContainerId = Convert.ToInt64(reader["primary_container_pid"]);
 						}
 					}
-					Dictionary<long, string> bases = new Dictionary<long, string>();
+					Dictionary<long, string> baseLocations = new Dictionary<long, string>();
 					cmd = new SQLiteCommand("select * from base_location", conn);
 					using (IDataReader reader = cmd.ExecuteReader())
 					{
 						while (reader.Read())
 						{
-							long pid = Convert.ToInt64(reader["base_location_id"]);
+							long baseLocationId = Convert.ToInt64(reader["base_location_id"]);
 							string path = Convert.ToString(reader["path"]);
 							// A repeated base_location_id throws here.
-							bases.Add(pid, path);
+							baseLocations.Add(baseLocationId, path);
 						}
 					}
 					cmd = new SQLiteCommand(
@@ -103,7 +103,7 @@ namespace IPod
 					{
 						while (reader.Read())
 						{
-							long pid = Convert.ToInt64(reader["item_pid"]);
+							long itemPid = Convert.ToInt64(reader["item_pid"]);
 							// An item without its item_extra row has no location, and is dropped
 							// like any item without one.
 							if (reader["location"] is DBNull)
@@ -117,34 +117,34 @@ namespace IPod
 							track.Album = Convert.ToString(reader["album"]);
 							track.Artist = Convert.ToString(reader["item_artist"]);
 							track.Genre = Convert.ToString(reader["genre"]);
-							double t = Convert.ToDouble(reader["total_time_ms"]);
+							double ms = Convert.ToDouble(reader["total_time_ms"]);
 							// Splits milliseconds into seconds and a remainder, e.g. 2500 gives 2
 							// s 500 ms. Fractional milliseconds are truncated.
-							if (t > 1000)
+							if (ms > 1000)
 							{
-								track.Duration = new TimeSpan(0, 0, 0, (int)(t / 1000), (int)(t % 1000));
+								track.Duration = new TimeSpan(0, 0, 0, (int)(ms / 1000), (int)(ms % 1000));
 							}
 							else
 							{
-								track.Duration = new TimeSpan(0, 0, 0, 0, (int)t);
+								track.Duration = new TimeSpan(0, 0, 0, 0, (int)ms);
 							}
-							long base_location_id = Convert.ToInt64(reader["base_location_id"]);
-							string path = Convert.ToString(reader["location"]);
+							long baseLocationId = Convert.ToInt64(reader["base_location_id"]);
+							string location = Convert.ToString(reader["location"]);
 							// Items without a location are dropped, so playlists can never
 							// reference them.
-							if (!string.IsNullOrEmpty(path))
+							if (!string.IsNullOrEmpty(location))
 							{
-								if (bases.ContainsKey(base_location_id))
+								if (baseLocations.ContainsKey(baseLocationId))
 								{
 									// A location is relative to its base_location path when the
 									// base is known. Otherwise it is used as given.
-									track.FilePath = GetFilesystemPath(bases[base_location_id] + _device.DirectorySeparatorChar + path);
+									track.FilePath = GetFilesystemPath(baseLocations[baseLocationId] + _device.DirectorySeparatorChar + location);
 								}
 								else
 								{
-									track.FilePath = GetFilesystemPath(path);
+									track.FilePath = GetFilesystemPath(location);
 								}
-								dict.Add(pid, track);
+								tracks.Add(itemPid, track);
 								_tracks.Add(track);
 							}
 						}
@@ -154,11 +154,11 @@ namespace IPod
 					{
 						while (reader.Read())
 						{
-							long pid = Convert.ToInt64(reader["container_pid"]);
+							long containerPid = Convert.ToInt64(reader["container_pid"]);
 							string name = Convert.ToString(reader["name"]);
 							// The primary container supplies the library's own name and never
 							// becomes a playlist.
-							if (pid == _primaryContainerId)
+							if (containerPid == _primaryContainerId)
 							{
 								_name = name;
 							}
@@ -166,7 +166,7 @@ namespace IPod
 							{
 								PlaylistBase playlist = new PlaylistBase();
 								playlist.Name = name;
-								pldict.Add(pid, playlist);
+								playlists.Add(containerPid, playlist);
 							}
 						}
 					}
@@ -175,26 +175,26 @@ namespace IPod
 					{
 						while (reader.Read())
 						{
-							long cpid = Convert.ToInt64(reader["container_pid"]);
+							long containerPid = Convert.ToInt64(reader["container_pid"]);
 							// item_pid_data packs 8-byte item pids read in machine byte order, so
 							// 24 bytes hold 3 pids.
 							if (!reader.IsDBNull(reader.GetOrdinal("item_pid_data")))
 							{
-								byte[] data = (byte[])(reader["item_pid_data"]);
-								for (int i = 0; i < data.Length; i += 8)
+								byte[] itemPids = (byte[])(reader["item_pid_data"]);
+								for (int i = 0; i < itemPids.Length; i += 8)
 								{
-									long ipid = BitConverter.ToInt64(data, i);
-									if (dict.ContainsKey(ipid) && cpid != _primaryContainerId && pldict.ContainsKey(cpid))
+									long itemPid = BitConverter.ToInt64(itemPids, i);
+									if (tracks.ContainsKey(itemPid) && containerPid != _primaryContainerId && playlists.ContainsKey(containerPid))
 									{
 										// A playlist is listed only once it holds at least one
 										// loaded track, so empty playlists never appear. The
 										// Contains check prevents duplicates.
-										if (!_playlists.Contains(pldict[cpid]))
+										if (!_playlists.Contains(playlists[containerPid]))
 										{
-											_playlists.Add(pldict[cpid]);
+											_playlists.Add(playlists[containerPid]);
 										}
-										dict[ipid].Playlists.Add(pldict[cpid]);
-										pldict[cpid].Tracks.Add(dict[ipid]);
+										tracks[itemPid].Playlists.Add(playlists[containerPid]);
+										playlists[containerPid].Tracks.Add(tracks[itemPid]);
 									}
 								}
 							}
@@ -244,27 +244,27 @@ namespace IPod
 				File.Delete(tempPlist);
 				if (root != null)
 				{
-					foreach (string o1 in root.Keys)
+					foreach (string key in root.Keys)
 					{
-						Dictionary<string, object> dict = root[o1] as Dictionary<string, object>;
-						if (dict != null)
+						Dictionary<string, object> ringtones = root[key] as Dictionary<string, object>;
+						if (ringtones != null)
 						{
-							foreach (string o2 in dict.Keys)
+							foreach (string filename in ringtones.Keys)
 							{
-								Dictionary<string, object> dict2 = dict[o2] as Dictionary<string, object>;
-								if (dict2 != null)
+								Dictionary<string, object> info = ringtones[filename] as Dictionary<string, object>;
+								if (info != null)
 								{
 									TrackBase track = new TrackBase();
 									track.Type = MediaType.Ringtone;
 									// A missing Name gives an empty title, and a non-string Name
 									// gives null.
-									track.Title = dict2.ContainsKey("Name") ? dict2["Name"] as string : "";
-									int totalTime = dict2.ContainsKey("Total Time") ? Convert.ToInt32(dict2["Total Time"]) : 0;
+									track.Title = info.ContainsKey("Name") ? info["Name"] as string : "";
+									int totalTime = info.ContainsKey("Total Time") ? Convert.ToInt32(info["Total Time"]) : 0;
 									// Total Time is in milliseconds, e.g. 32500 gives 32 s 500 ms.
 									// A missing value gives zero.
 									track.Duration = new TimeSpan(0, 0, 0, totalTime / 1000, totalTime % 1000);
 									track.FilePath = string.Format("{0}{2}{1}{3}", _device.ControlPath, _device.DirectorySeparatorChar,
-										"Ringtones", o2);
+										"Ringtones", filename);
 									_tracks.Add(track);
 								}
 							}

@@ -123,8 +123,8 @@ namespace IPod {
 							}
 						}
 
-						baseLocationCommand = new SQLiteCommand ("select * from location", conn);
-						using (IDataReader reader = baseLocationCommand.ExecuteReader ()) {
+						SQLiteCommand locationCommand = new SQLiteCommand ("select * from location", conn);
+						using (IDataReader reader = locationCommand.ExecuteReader ()) {
 							while (reader.Read ()) {
 								long itempid = Convert.ToInt64 (reader["item_pid"]);
 								if (tracks.ContainsKey (itempid)) {

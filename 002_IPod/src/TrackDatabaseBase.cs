@@ -448,13 +448,13 @@ namespace IPod
 				return;
 			}
 			
-			string s = genre + "|" + artist + "|" + album;
-			if (!tracks.ContainsKey(s))
+			string key = genre + "|" + artist + "|" + album;
+			if (!tracks.ContainsKey(key))
 			{
-				tracks.Add(s, new List<TrackBase>());
+				tracks.Add(key, new List<TrackBase>());
 			}
 			
-			tracks[s].Add(t);
+			tracks[key].Add(t);
 		}
 		
 		#region For Export
@@ -516,15 +516,15 @@ namespace IPod
 			int tracksCount = GetTracksCount(playlists);
 			double i = 0;
 			
-			foreach (PlaylistBase videoPlaylist in playlists)
+			foreach (PlaylistBase playlist in playlists)
 			{
 				List<PlaylistBase> pls = new List<PlaylistBase>();
-				pls.Add(videoPlaylist);
+				pls.Add(playlist);
 				
-				string dir = JcUtility.PathCombine(parentDir, JcUtility.FilterFilename(videoPlaylist.Name), true);
+				string dir = JcUtility.PathCombine(parentDir, JcUtility.FilterFilename(playlist.Name), true);
 				Directory.CreateDirectory(dir);
 				
-				foreach (TrackBase track in  videoPlaylist.Tracks)
+				foreach (TrackBase track in  playlist.Tracks)
 				{
 					// A limit of -1 means no limit. Reaching the limit returns false just like a
 					// cancel does, so callers cannot tell the two apart.
