@@ -143,12 +143,12 @@ namespace IPod
             Dictionary<Int64, AlbumBase> albums = new Dictionary<long, AlbumBase>();
             // The master album gets id 0 and collects every photo. It is kept out of _albums, so
             // it is not part of the album list.
-            AlbumBase album = new AlbumBase();
-            album.Id = 0;
-            album.Name = "Photo Library";
-            albums.Add(album.Id, album);
+            AlbumBase master = new AlbumBase();
+            master.Id = 0;
+            master.Name = "Photo Library";
+            albums.Add(master.Id, master);
 
-            _masterAlbum = album;
+            _masterAlbum = master;
 
             //open Photos.sqlite
             using (SQLiteConnection con = new SQLiteConnection(string.Format("data source=\"{0}\"", tmpFile)))
@@ -176,12 +176,12 @@ namespace IPod
                         //skip if title is empty
                         if (!string.IsNullOrEmpty(title))
                         {
-                            AlbumBase album2 = new AlbumBase();
-                            album2.Id = id;
-                            album2.Name = title;
+                            AlbumBase album = new AlbumBase();
+                            album.Id = id;
+                            album.Name = title;
 
-                            albums.Add(id, album2);
-                            _albums.Add(album2);
+                            albums.Add(id, album);
+                            _albums.Add(album);
                         }
                     }
                 }
@@ -229,12 +229,12 @@ namespace IPod
                     {
                         while (r.Read())
                         {
-                            Int64 z_6albums = Convert.ToInt64(r["z_6albums"]);
+                            Int64 albumId = Convert.ToInt64(r["z_6albums"]);
                             Int64 id = Convert.ToInt64(r["z_11assets"]);
 
-                            if (albums.ContainsKey(z_6albums))
+                            if (albums.ContainsKey(albumId))
                             {
-                                AlbumBase al = albums[z_6albums];
+                                AlbumBase al = albums[albumId];
 
                                 //add to album list
                                 if (_photos.ContainsKey(id))
@@ -261,12 +261,12 @@ namespace IPod
                         {
                             while (r.Read())
                             {
-                                Int64 z_6albums = Convert.ToInt64(r["z_8albums"]);
+                                Int64 albumId = Convert.ToInt64(r["z_8albums"]);
                                 Int64 id = Convert.ToInt64(r["z_14assets"]);
 
-                                if (albums.ContainsKey(z_6albums))
+                                if (albums.ContainsKey(albumId))
                                 {
-                                    AlbumBase al = albums[z_6albums];
+                                    AlbumBase al = albums[albumId];
 
                                     //add to album list
                                     if (_photos.ContainsKey(id))
@@ -290,12 +290,12 @@ namespace IPod
                             {
                                 while (r.Read())
                                 {
-                                    Int64 z_6albums = Convert.ToInt64(r["z_11albums"]);
+                                    Int64 albumId = Convert.ToInt64(r["z_11albums"]);
                                     Int64 id = Convert.ToInt64(r["z_17assets"]);
 
-                                    if (albums.ContainsKey(z_6albums))
+                                    if (albums.ContainsKey(albumId))
                                     {
-                                        AlbumBase al = albums[z_6albums];
+                                        AlbumBase al = albums[albumId];
 
                                         //add to album list
                                         if (_photos.ContainsKey(id))

@@ -44,12 +44,12 @@ namespace IPod.IThmbSupport
 				var buf = new byte[sizeDesktop];
 				_streams[path].Seek(cursor, SeekOrigin.Begin);
 				_streams[path].Read(buf, 0, sizeDesktop);
-				using (var dst = GetRgb555Bmp(168, 166, buf))
+				using (var source = GetRgb555Bmp(168, 166, buf))
 				{
 					img = new Bitmap(166, 166);
 					using (Graphics g = Graphics.FromImage(img))
 					{
-						g.DrawImageUnscaled(dst, 0, 0);
+						g.DrawImageUnscaled(source, 0, 0);
 					}
 				}
 			}
@@ -62,12 +62,12 @@ namespace IPod.IThmbSupport
 				var buf = new byte[sizeDesktop];
 				_streams[path].Seek(cursor, SeekOrigin.Begin);
 				_streams[path].Read(buf, 0, sizeDesktop);
-				using (var dst = GetRgb555Bmp(160, 158, buf))
+				using (var source = GetRgb555Bmp(160, 158, buf))
 				{
 					img = new Bitmap(158, 158);
 					using (Graphics g = Graphics.FromImage(img))
 					{
-						g.DrawImageUnscaled(dst, 0, 0);
+						g.DrawImageUnscaled(source, 0, 0);
 					}
 				}
 			}
@@ -93,12 +93,12 @@ namespace IPod.IThmbSupport
 				var buf = new byte[sizeDesktop];
 				_streams[path].Seek(cursor, SeekOrigin.Begin);
 				_streams[path].Read(buf, 0, sizeDesktop);
-				using (var dst = GetRgb555Bmp(160, 157, buf))
+				using (var source = GetRgb555Bmp(160, 157, buf))
 				{
 					img = new Bitmap(157, 157);
 					using (Graphics g = Graphics.FromImage(img))
 					{
-						g.DrawImageUnscaled(dst, 0, 0);
+						g.DrawImageUnscaled(source, 0, 0);
 					}
 				}
 			}
@@ -243,9 +243,9 @@ namespace IPod.IThmbSupport
 				var interlacedU = interlaced[i * 4 + 1];
 				var interlacedV = interlaced[i * 4 + 2];
 				var interlacedY1 = interlaced[i * 4 + 3];
-				Yuv2Rbg(interlacedU, interlacedY, interlacedV,
+				Yuv2Rgb(interlacedU, interlacedY, interlacedV,
 					ref interlacedDest[i * 6], ref interlacedDest[i * 6 + 1], ref interlacedDest[i * 6 + 2]);
-				Yuv2Rbg(interlacedY1, interlacedY, interlacedV,
+				Yuv2Rgb(interlacedY1, interlacedY, interlacedV,
 					ref interlacedDest[i * 6 + 3], ref interlacedDest[i * 6 + 4], ref interlacedDest[i * 6 + 5]);
 			}
 			return GetBmpByPixelFormat(width, height, interlacedDest, PixelFormat.Format24bppRgb);
@@ -257,24 +257,24 @@ namespace IPod.IThmbSupport
 			int size = width * height;
 
 			int x, y;
-			int Index = 0;
+			int index = 0;
 			int luma;
 			int cb;
 			int cr;
-			int UIndex = size;
-			int VIndex = (size + size / 4);
+			int uIndex = size;
+			int vIndex = (size + size / 4);
 			for (int i = 0; i < size; i++)
 			{
 				luma = src[i];
 				y = i / 720;
 				x = i % 720;
 
-				cb = src[UIndex + (y / 2) * 360 + (x / 2)];
-				cr = src[VIndex + (y / 2) * 360 + (x / 2)];
-				ret[Index + 2] = Limit8Bit((luma - 16) * 1.164 + (cr - 128) * 1.596);
-				ret[Index + 1] = Limit8Bit((luma - 16) * 1.164 - (cr - 128) * 0.813 - (cb - 128) * 0.391);
-				ret[Index] = Limit8Bit((luma - 16) * 1.164 + (cb - 128) * 2.018);
-				Index += 3;
+				cb = src[uIndex + (y / 2) * 360 + (x / 2)];
+				cr = src[vIndex + (y / 2) * 360 + (x / 2)];
+				ret[index + 2] = Limit8Bit((luma - 16) * 1.164 + (cr - 128) * 1.596);
+				ret[index + 1] = Limit8Bit((luma - 16) * 1.164 - (cr - 128) * 0.813 - (cb - 128) * 0.391);
+				ret[index] = Limit8Bit((luma - 16) * 1.164 + (cb - 128) * 2.018);
+				index += 3;
 			}
 
 			return GetBmpByPixelFormat(width, height, ret, PixelFormat.Format24bppRgb);
@@ -286,7 +286,7 @@ namespace IPod.IThmbSupport
 			BitmapData bmData = ret.LockBits(new Rectangle(0, 0, width, height),
 				ImageLockMode.ReadWrite, pixelFormat);
 			long capacity = (long)Math.Abs(bmData.Stride) * height;
-			int length = (int)Math.Min((long)src.Length, capacity);
+			int length = (int)Math.Min(src.Length, capacity);
 			Marshal.Copy(src, 0, bmData.Scan0, length);
 			ret.UnlockBits(bmData);
 			return ret;
@@ -306,7 +306,7 @@ namespace IPod.IThmbSupport
 			return ret;
 		}
 
-		private void Yuv2Rbg(byte y, byte u, byte v,
+		private void Yuv2Rgb(byte y, byte u, byte v,
 						ref byte r, ref byte g, ref byte b)
 		{
 			int red = (int)(y + 1.370705 * (v - 128));
@@ -324,11 +324,11 @@ namespace IPod.IThmbSupport
 		{
 			if (x >= 255)
 			{
-				return (byte)255;
+				return 255;
 			}
 			if (x <= 0)
 			{
-				return (byte)0;
+				return 0;
 			}
 			return (byte)x;
 		}
