@@ -12,18 +12,18 @@ namespace IPod.iPodSupport
 	/// </summary>
 	public class IPodDevice : Device
 	{
-		private static System.Timers.Timer _t;
+		private static System.Timers.Timer _timer;
 
 		public static void Init()
 		{
 			// Polls for players once a second. Elapsed fires on a thread-pool thread, not the UI
 			// thread.
-			_t = new System.Timers.Timer(1000);
-			_t.Elapsed += new System.Timers.ElapsedEventHandler(_t_Elapsed);
-			_t.Start();
+			_timer = new System.Timers.Timer(1000);
+			_timer.Elapsed += new System.Timers.ElapsedEventHandler(_timer_Elapsed);
+			_timer.Start();
 		}
 
-		static void _t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+		static void _timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			// Skips this tick while an earlier scan is still running, so a slow scan does not get
 			// a second one on top of it. The flag is checked and set under a lock, as ticks can
@@ -41,11 +41,11 @@ namespace IPod.iPodSupport
 
 		public static void Uninit()
 		{
-			if (_t != null)
+			if (_timer != null)
 			{
-				_t.Stop();
-				_t.Dispose();
-				_t = null;
+				_timer.Stop();
+				_timer.Dispose();
+				_timer = null;
 			}
 		}
 
@@ -168,26 +168,26 @@ namespace IPod.iPodSupport
 		{
 			double percent = endPercent - beginPercent;
 			// Without overwrite an existing destination is kept and the copy throws.
-			using (Stream src1 = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 8, FileOptions.Asynchronous))
-			using (Stream dest1 = new FileStream(dest, overwrite ? FileMode.Create : FileMode.CreateNew))
+			using (Stream input = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 8, FileOptions.Asynchronous))
+			using (Stream output = new FileStream(dest, overwrite ? FileMode.Create : FileMode.CreateNew))
 			{
 				byte[] buffer = new byte[1024 * 1024];
 				long offset = 0;
-				int index = 0;
-				while (offset < src1.Length)
+				int read = 0;
+				while (offset < input.Length)
 				{
-					index = src1.Read(buffer, 0, buffer.Length);
-					if (index == 0)
+					read = input.Read(buffer, 0, buffer.Length);
+					if (read == 0)
 					{
 						break;
 					}
-					dest1.Write(buffer, 0, index);
-					offset += index;
+					output.Write(buffer, 0, read);
+					offset += read;
 					// A zero or negative range turns progress reporting off, and the copy can then
 					// not be cancelled.
 					if (percent > 0)
 					{
-						if (!OnExportProgress(obj, beginPercent + (double)offset / src1.Length * percent))
+						if (!OnExportProgress(obj, beginPercent + (double)offset / input.Length * percent))
 						{
 							return false;
 						}
@@ -211,24 +211,24 @@ namespace IPod.iPodSupport
 		public override bool Import(string src, string dest, bool overwrite, double beginPercent, double endPercent, object obj)
 		{
 			double percent = endPercent - beginPercent;
-			using (Stream src1 = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 8, FileOptions.Asynchronous))
-			using (Stream dest1 = new FileStream(dest, overwrite ? FileMode.Create : FileMode.CreateNew))
+			using (Stream input = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 8, FileOptions.Asynchronous))
+			using (Stream output = new FileStream(dest, overwrite ? FileMode.Create : FileMode.CreateNew))
 			{
 				byte[] buffer = new byte[1024 * 1024];
 				long offset = 0;
-				int index = 0;
-				while (offset < src1.Length)
+				int read = 0;
+				while (offset < input.Length)
 				{
-					index = src1.Read(buffer, 0, buffer.Length);
-					if (index == 0)
+					read = input.Read(buffer, 0, buffer.Length);
+					if (read == 0)
 					{
 						break;
 					}
-					dest1.Write(buffer, 0, index);
-					offset += index;
+					output.Write(buffer, 0, read);
+					offset += read;
 					if (percent > 0)
 					{
-						if (!OnImportProgress(obj, beginPercent + (double)offset / src1.Length * percent))
+						if (!OnImportProgress(obj, beginPercent + (double)offset / input.Length * percent))
 						{
 							return false;
 						}						
