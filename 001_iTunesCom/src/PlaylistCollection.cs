@@ -140,8 +140,7 @@ namespace iTunesCom
                 // here.
                 foreach (IITPlaylist iPlaylist in _iPlaylistCollection)
                 {
-                    var playlist = Playlist.Create(iPlaylist, _app);
-                    _list.Add(playlist);
+                    _list.Add(Playlist.Create(iPlaylist, _app));
                 }
             }
         }

@@ -168,8 +168,7 @@ namespace iTunesCom
                 {
                     foreach (IITTrack iTrack in _iTrackCollection)
                     {
-                        var track = Track.Create(iTrack, _app);
-                        _list.Add(track);
+                        _list.Add(Track.Create(iTrack, _app));
                     }
                 }
             }
