@@ -57,7 +57,7 @@ namespace iTunesCom
         public Track AddTrack(Track trackToAdd)
         {
             _app.Wait();
-            // The COM method takes the track by ref as an object, so it is boxed into a local
+            // The COM method takes the track by ref as an object, so it is put into a local
             // first.
             object track = trackToAdd.ITrack;
             return Track.Create(_iLibraryPlaylist.AddTrack(ref track), _app);
