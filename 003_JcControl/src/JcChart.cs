@@ -544,7 +544,7 @@ namespace JcControl
             #region X轴
             if (this._xAxis != null && this._xAxis.Count > 0)
             {
-                using (Pen pen = new Pen(this._xGridColor, (float)this._xGridWidth))
+                using (Pen pen = new Pen(this._xGridColor, this._xGridWidth))
                 {
                     using (Brush brush2 = new SolidBrush(this._xLabelColor))
                     {
@@ -566,7 +566,7 @@ namespace JcControl
                                 {
                                     // The text starts below the padding inside its own column, so
                                     // a long label is clipped to one column width.
-                                    pe.Graphics.DrawString(current, this._xLabelFont, brush2, new RectangleF((float)( rect.Left + num5 * num3 ), (float)( rect.Top + this._xLabelPadding ), (float)num3, (float)( rect.Height - this._xLabelPadding )), stringFormat);
+                                    pe.Graphics.DrawString(current, this._xLabelFont, brush2, new RectangleF(rect.Left + num5 * num3, rect.Top + this._xLabelPadding, num3, rect.Height - this._xLabelPadding), stringFormat);
                                 }
                                 // A line goes only between columns. The right edge of the last
                                 // column is the border.
@@ -585,7 +585,7 @@ namespace JcControl
             #region Y轴
             if (this._yAxis != null && this._yAxis.Count > 0)
             {
-                using (Pen pen2 = new Pen(this._yGridColor, (float)this._yGridWidth))
+                using (Pen pen2 = new Pen(this._yGridColor, this._yGridWidth))
                 {
                     using (Brush brush3 = new SolidBrush(this._yLabelColor))
                     {
@@ -605,27 +605,26 @@ namespace JcControl
                             {
                                 // Positions follow the order the keys are enumerated, not their
                                 // numeric order.
-                                double num8 = (double)current2;
                                 // The first enumerated key is the value at the bottom edge,
                                 // whatever its size.
                                 if (num7 == 0)
                                 {
-                                    num = num8;
+                                    num = current2;
                                 }
                                 // The last enumerated key is the value at the top edge. Bars are
                                 // scaled between these two keys, not between the smallest and
                                 // largest.
                                 if (num7 == this._yAxis.Count - 1)
                                 {
-                                    num2 = num8;
+                                    num2 = current2;
                                 }
-                                if (!string.IsNullOrEmpty(this._yAxis[num8]))
+                                if (!string.IsNullOrEmpty(this._yAxis[current2]))
                                 {
                                     // The label box is one gap tall and centred on its grid line.
                                     // For example, with a gap of 50, key 2 spans from Bottom - 125
                                     // to Bottom - 75, so line alignment centres the text on Bottom
                                     // - 100.
-                                    pe.Graphics.DrawString(this._yAxis[num8], this._yLabelFont, brush3, new RectangleF((float)rect2.Left, (float)( rect2.Bottom - num7 * num4 - num4 / 2 ), (float)( rect2.Width - this._yLabelPadding ), (float)num4), stringFormat2);
+                                    pe.Graphics.DrawString(this._yAxis[current2], this._yLabelFont, brush3, new RectangleF(rect2.Left, rect2.Bottom - num7 * num4 - num4 / 2, rect2.Width - this._yLabelPadding, num4), stringFormat2);
                                 }
                                 // Only the inner lines are drawn, at indexes 1 to Count - 2. The
                                 // bottom and top lines coincide with the border drawn at the end.
@@ -683,7 +682,7 @@ namespace JcControl
             }
             #endregion
             #region 边框
-            using (Pen pen3 = new Pen(this._chartBorderColor, (float)this._chartBorderWidth))
+            using (Pen pen3 = new Pen(this._chartBorderColor, this._chartBorderWidth))
             {
                 pe.Graphics.DrawRectangle(pen3, rectangle);
             }
@@ -703,11 +702,10 @@ namespace JcControl
             string text = this.HitTest();
             if (!string.IsNullOrEmpty(text))
             {
-                string xAxis = text;
                 // Any key in the hit map was taken from Values at the last paint, and setting
                 // Values clears the map.
-                double yAxis = (double)this._values[text];
-                this.OnChartHover(xAxis, yAxis);
+                double yAxis = this._values[text];
+                this.OnChartHover(text, yAxis);
                 return;
             }
             // The leave event is raised on every move that is not over a bar, not only when
@@ -732,20 +730,17 @@ namespace JcControl
         private string HitTest()
         {
             Point point = base.PointToClient(Control.MousePosition);
-            string result;
             if (this._dictRect != null)
             {
                 foreach (string current in this._dictRect.Keys)
                 {
                     if (this._dictRect[current].Contains(point))
                     {
-                        result = current;
-                        return result;
+                        return current;
                     }
                 }
             }
-            result = null;
-            return result;
+            return null;
         }
 
         /// <summary>
