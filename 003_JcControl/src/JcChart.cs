@@ -519,63 +519,63 @@ namespace JcControl
         /// <param name="pe"></param>
         protected override void OnPaint(PaintEventArgs pe)
         {
-            Dictionary<string, Rectangle> dictionary = new Dictionary<string, Rectangle>();
-            Dictionary<string, int> dictionary2 = new Dictionary<string, int>();
-            double num = 0.0;
-            double num2 = 0.0;
-            int num3 = 0;
-            int num4 = 0;
+            Dictionary<string, Rectangle> barRects = new Dictionary<string, Rectangle>();
+            Dictionary<string, int> columnIndexes = new Dictionary<string, int>();
+            double bottomValue = 0.0;
+            double topValue = 0.0;
+            int columnWidth = 0;
+            int gapHeight = 0;
             // The whole client area is cleared to the back colour before anything is drawn.
-            using (Brush brush = new SolidBrush(this.BackColor))
+            using (Brush backBrush = new SolidBrush(this.BackColor))
             {
-                pe.Graphics.FillRectangle(brush, this.ClientRectangle);
+                pe.Graphics.FillRectangle(backBrush, this.ClientRectangle);
             }
             Rectangle clientRectangle = this.ClientRectangle;
             // One pixel is taken from the width and height so the border's right and bottom edges
             // stay inside the client area.
-            Rectangle rectangle = new Rectangle(clientRectangle.X + ( this.Padding.Left ), clientRectangle.Top + ( this.Padding.Top ), clientRectangle.Width - ( this.Padding.Horizontal + 1 ), clientRectangle.Height - ( this.Padding.Vertical + 1 ));
+            Rectangle chartArea = new Rectangle(clientRectangle.X + ( this.Padding.Left ), clientRectangle.Top + ( this.Padding.Top ), clientRectangle.Width - ( this.Padding.Horizontal + 1 ), clientRectangle.Height - ( this.Padding.Vertical + 1 ));
             // This is the X label strip along the bottom, to the right of the Y label column.
-            Rectangle rect = new Rectangle(rectangle.Left + this._yLabelWidth, rectangle.Bottom - this._xLabelHeight, rectangle.Width - this._yLabelWidth, this._xLabelHeight);
+            Rectangle xLabelArea = new Rectangle(chartArea.Left + this._yLabelWidth, chartArea.Bottom - this._xLabelHeight, chartArea.Width - this._yLabelWidth, this._xLabelHeight);
             // This is the Y label column on the left, above the X label strip.
-            Rectangle rect2 = new Rectangle(rectangle.Left, rectangle.Top, this._yLabelWidth, rectangle.Height - this._xLabelHeight);
-            // From here on, rectangle is the plot area only. Bars, grid lines and the border are
-            // all placed relative to it.
-            rectangle = new Rectangle(rectangle.Left + this._yLabelWidth, rectangle.Top, rectangle.Width - this._yLabelWidth, rectangle.Height - this._xLabelHeight);
+            Rectangle yLabelArea = new Rectangle(chartArea.Left, chartArea.Top, this._yLabelWidth, chartArea.Height - this._xLabelHeight);
+            // This is the plot area, beside and above the label strips. Bars, grid lines and the
+            // border are all placed relative to it.
+            Rectangle plotArea = new Rectangle(chartArea.Left + this._yLabelWidth, chartArea.Top, chartArea.Width - this._yLabelWidth, chartArea.Height - this._xLabelHeight);
             #region X轴
             if (this._xAxis != null && this._xAxis.Count > 0)
             {
-                using (Pen pen = new Pen(this._xGridColor, this._xGridWidth))
+                using (Pen xGridPen = new Pen(this._xGridColor, this._xGridWidth))
                 {
-                    using (Brush brush2 = new SolidBrush(this._xLabelColor))
+                    using (Brush xLabelBrush = new SolidBrush(this._xLabelColor))
                     {
-                        using (StringFormat stringFormat = new StringFormat())
+                        using (StringFormat xLabelFormat = new StringFormat())
                         {
-                            stringFormat.Alignment = this._xLabelAlignment;
+                            xLabelFormat.Alignment = this._xLabelAlignment;
                             // Integer division leaves the remainder unused at the right. For
                             // example, a width of 305 with 4 columns gives columns 76 wide and 1
                             // spare pixel.
-                            num3 = rectangle.Width / this._xAxis.Count;
-                            int num5 = 0;
-                            foreach (string current in this._xAxis.Keys)
+                            columnWidth = plotArea.Width / this._xAxis.Count;
+                            int column = 0;
+                            foreach (string xKey in this._xAxis.Keys)
                             {
                                 // This records the column index of every X key, hidden labels
                                 // included, so a value still finds its column when its label is
                                 // not drawn.
-                                dictionary2.Add(current, num5);
-                                if (this._xAxis[current])
+                                columnIndexes.Add(xKey, column);
+                                if (this._xAxis[xKey])
                                 {
                                     // The text starts below the padding inside its own column, so
                                     // a long label is clipped to one column width.
-                                    pe.Graphics.DrawString(current, this._xLabelFont, brush2, new RectangleF(rect.Left + num5 * num3, rect.Top + this._xLabelPadding, num3, rect.Height - this._xLabelPadding), stringFormat);
+                                    pe.Graphics.DrawString(xKey, this._xLabelFont, xLabelBrush, new RectangleF(xLabelArea.Left + column * columnWidth, xLabelArea.Top + this._xLabelPadding, columnWidth, xLabelArea.Height - this._xLabelPadding), xLabelFormat);
                                 }
                                 // A line goes only between columns. The right edge of the last
                                 // column is the border.
-                                if (num5 < this._xAxis.Count - 1)
+                                if (column < this._xAxis.Count - 1)
                                 {
-                                    int num6 = rectangle.Left + ( num5 + 1 ) * num3;
-                                    pe.Graphics.DrawLine(pen, num6, rectangle.Top, num6, rectangle.Bottom);
+                                    int lineX = plotArea.Left + ( column + 1 ) * columnWidth;
+                                    pe.Graphics.DrawLine(xGridPen, lineX, plotArea.Top, lineX, plotArea.Bottom);
                                 }
-                                num5++;
+                                column++;
                             }
                         }
                     }
@@ -585,55 +585,55 @@ namespace JcControl
             #region Y轴
             if (this._yAxis != null && this._yAxis.Count > 0)
             {
-                using (Pen pen2 = new Pen(this._yGridColor, this._yGridWidth))
+                using (Pen yGridPen = new Pen(this._yGridColor, this._yGridWidth))
                 {
-                    using (Brush brush3 = new SolidBrush(this._yLabelColor))
+                    using (Brush yLabelBrush = new SolidBrush(this._yLabelColor))
                     {
-                        using (StringFormat stringFormat2 = new StringFormat())
+                        using (StringFormat yLabelFormat = new StringFormat())
                         {
                             // Y labels are right aligned against the axis. The property sets only
                             // their vertical alignment.
-                            stringFormat2.Alignment = StringAlignment.Far;
-                            stringFormat2.LineAlignment = this._yLabelAlignment;
-                            stringFormat2.Trimming = StringTrimming.Character;
+                            yLabelFormat.Alignment = StringAlignment.Far;
+                            yLabelFormat.LineAlignment = this._yLabelAlignment;
+                            yLabelFormat.Trimming = StringTrimming.Character;
                             // Y keys mark grid lines, not rows, so Count keys give Count - 1 gaps.
                             // For example, a plot height of 200 with 5 keys gives 50 pixels per
                             // gap. A single key counts as one gap.
-                            num4 = rectangle.Height / Math.Max(this._yAxis.Count - 1, 1);
-                            int num7 = 0;
-                            foreach (double current2 in this._yAxis.Keys)
+                            gapHeight = plotArea.Height / Math.Max(this._yAxis.Count - 1, 1);
+                            int line = 0;
+                            foreach (double yKey in this._yAxis.Keys)
                             {
                                 // Positions follow the order the keys are enumerated, not their
                                 // numeric order.
                                 // The first enumerated key is the value at the bottom edge,
                                 // whatever its size.
-                                if (num7 == 0)
+                                if (line == 0)
                                 {
-                                    num = current2;
+                                    bottomValue = yKey;
                                 }
                                 // The last enumerated key is the value at the top edge. Bars are
                                 // scaled between these two keys, not between the smallest and
                                 // largest.
-                                if (num7 == this._yAxis.Count - 1)
+                                if (line == this._yAxis.Count - 1)
                                 {
-                                    num2 = current2;
+                                    topValue = yKey;
                                 }
-                                if (!string.IsNullOrEmpty(this._yAxis[current2]))
+                                if (!string.IsNullOrEmpty(this._yAxis[yKey]))
                                 {
                                     // The label box is one gap tall and centred on its grid line.
                                     // For example, with a gap of 50, key 2 spans from Bottom - 125
                                     // to Bottom - 75, so line alignment centres the text on Bottom
                                     // - 100.
-                                    pe.Graphics.DrawString(this._yAxis[current2], this._yLabelFont, brush3, new RectangleF(rect2.Left, rect2.Bottom - num7 * num4 - num4 / 2, rect2.Width - this._yLabelPadding, num4), stringFormat2);
+                                    pe.Graphics.DrawString(this._yAxis[yKey], this._yLabelFont, yLabelBrush, new RectangleF(yLabelArea.Left, yLabelArea.Bottom - line * gapHeight - gapHeight / 2, yLabelArea.Width - this._yLabelPadding, gapHeight), yLabelFormat);
                                 }
                                 // Only the inner lines are drawn, at indexes 1 to Count - 2. The
                                 // bottom and top lines coincide with the border drawn at the end.
-                                if (num7 < this._yAxis.Count - 2)
+                                if (line < this._yAxis.Count - 2)
                                 {
-                                    int num9 = rectangle.Bottom - ( num7 + 1 ) * num4;
-                                    pe.Graphics.DrawLine(pen2, rectangle.Left, num9, rectangle.Right, num9);
+                                    int lineY = plotArea.Bottom - ( line + 1 ) * gapHeight;
+                                    pe.Graphics.DrawLine(yGridPen, plotArea.Left, lineY, plotArea.Right, lineY);
                                 }
-                                num7++;
+                                line++;
                             }
                         }
                     }
@@ -641,39 +641,39 @@ namespace JcControl
                 // Bars are drawn only inside the Y block, so both axes must be set. The top key
                 // must also be greater than the bottom key, or the scale below would divide by
                 // zero or turn negative.
-                if (this._values != null && this._values.Count > 0 && num2 - num > 0.0 && dictionary2.Count > 0)
+                if (this._values != null && this._values.Count > 0 && topValue - bottomValue > 0.0 && columnIndexes.Count > 0)
                 {
                     foreach (string key in this._values.Keys)
                     {
                         // Values whose key is not an X axis key get no bar and cannot be hovered.
-                        if (dictionary2.ContainsKey(key))
+                        if (columnIndexes.ContainsKey(key))
                         {
-                            int num10 = dictionary2[key];
+                            int column = columnIndexes[key];
                             // This is the fraction of the axis range. For example, with bottom 0,
                             // top 100 and value 25 the fraction is 0.25, and with a plot height of
                             // 200 the bar is 50 pixels. Values outside the range give bars taller
                             // than the plot or negative heights.
-                            double num11 = ( this._values[key] - num ) / ( num2 - num );
-                            int num12 = (int)( rectangle.Height * num11 );
+                            double fraction = ( this._values[key] - bottomValue ) / ( topValue - bottomValue );
+                            int barHeight = (int)( plotArea.Height * fraction );
                             // A nonzero value that is very small is raised to the minimum height
                             // so it stays visible. An exact zero is left at zero.
-                            if (this._values[key] != 0.0 && num12 < this._barMinHeight)
+                            if (this._values[key] != 0.0 && barHeight < this._barMinHeight)
                             {
-                                num12 = this._barMinHeight;
+                                barHeight = this._barMinHeight;
                             }
                             // A bar no taller than its bottom padding is neither drawn nor added
                             // to the hit map, so hovering there raises no hover event.
-                            if (num12 - this._barPadding.Bottom > 0)
+                            if (barHeight - this._barPadding.Bottom > 0)
                             {
                                 // The extra pixel on the left, and one less in width, keep the bar
                                 // off the grid line at the column's left edge.
-                                Rectangle rectangle2 = new Rectangle(rectangle.Left + num3 * num10 + this._barPadding.Left + 1, rectangle.Bottom - num12, num3 - this._barPadding.Left - this._barPadding.Right - 1, num12 - this._barPadding.Bottom);
-                                using (LinearGradientBrush linearGradientBrush = new LinearGradientBrush(rectangle2, this._color1, this._color2, this._gradientMode))
+                                Rectangle bar = new Rectangle(plotArea.Left + columnWidth * column + this._barPadding.Left + 1, plotArea.Bottom - barHeight, columnWidth - this._barPadding.Left - this._barPadding.Right - 1, barHeight - this._barPadding.Bottom);
+                                using (LinearGradientBrush barBrush = new LinearGradientBrush(bar, this._color1, this._color2, this._gradientMode))
                                 {
-                                    pe.Graphics.FillRectangle(linearGradientBrush, rectangle2);
+                                    pe.Graphics.FillRectangle(barBrush, bar);
                                     // Each drawn bar's rectangle is stored under its X key for hit
                                     // testing. Keys in Values are unique, so Add cannot collide.
-                                    dictionary.Add(key, rectangle2);
+                                    barRects.Add(key, bar);
                                 }
                             }
                         }
@@ -682,14 +682,14 @@ namespace JcControl
             }
             #endregion
             #region 边框
-            using (Pen pen3 = new Pen(this._chartBorderColor, this._chartBorderWidth))
+            using (Pen borderPen = new Pen(this._chartBorderColor, this._chartBorderWidth))
             {
-                pe.Graphics.DrawRectangle(pen3, rectangle);
+                pe.Graphics.DrawRectangle(borderPen, plotArea);
             }
             #endregion
             // The hit map is replaced only after a full paint, so hit testing always uses the bars
             // as last drawn.
-            this._dictRect = dictionary;
+            this._dictRect = barRects;
         }
 
         /// <summary>
@@ -699,13 +699,13 @@ namespace JcControl
         protected override void OnMouseMove(MouseEventArgs e)
         {
             // The hit test reads the cursor position again rather than using the event's location.
-            string text = this.HitTest();
-            if (!string.IsNullOrEmpty(text))
+            string key = this.HitTest();
+            if (!string.IsNullOrEmpty(key))
             {
                 // Any key in the hit map was taken from Values at the last paint, and setting
                 // Values clears the map.
-                double yAxis = this._values[text];
-                this.OnChartHover(text, yAxis);
+                double yAxis = this._values[key];
+                this.OnChartHover(key, yAxis);
                 return;
             }
             // The leave event is raised on every move that is not over a bar, not only when
@@ -732,11 +732,11 @@ namespace JcControl
             Point point = base.PointToClient(Control.MousePosition);
             if (this._dictRect != null)
             {
-                foreach (string current in this._dictRect.Keys)
+                foreach (string key in this._dictRect.Keys)
                 {
-                    if (this._dictRect[current].Contains(point))
+                    if (this._dictRect[key].Contains(point))
                     {
-                        return current;
+                        return key;
                     }
                 }
             }
