@@ -83,28 +83,28 @@ namespace JcControl
             // subscription is lost.
             add
             {
-                ChartEventHandler chartEventHandler = this._chartHover;
-                ChartEventHandler chartEventHandler2;
+                ChartEventHandler current = this._chartHover;
+                ChartEventHandler expected;
                 do
                 {
-                    chartEventHandler2 = chartEventHandler;
-                    ChartEventHandler value2 = (ChartEventHandler) Delegate.Combine(chartEventHandler2, value);
-                    chartEventHandler = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartHover, value2, chartEventHandler2);
+                    expected = current;
+                    ChartEventHandler updated = (ChartEventHandler) Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartHover, updated, expected);
                 }
-                while (chartEventHandler != chartEventHandler2);
+                while (current != expected);
             }
             // Removal uses the same retry loop as add.
             remove
             {
-                ChartEventHandler chartEventHandler = this._chartHover;
-                ChartEventHandler chartEventHandler2;
+                ChartEventHandler current = this._chartHover;
+                ChartEventHandler expected;
                 do
                 {
-                    chartEventHandler2 = chartEventHandler;
-                    ChartEventHandler value2 = (ChartEventHandler) Delegate.Remove(chartEventHandler2, value);
-                    chartEventHandler = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartHover, value2, chartEventHandler2);
+                    expected = current;
+                    ChartEventHandler updated = (ChartEventHandler) Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartHover, updated, expected);
                 }
-                while (chartEventHandler != chartEventHandler2);
+                while (current != expected);
             }
         }
 
@@ -116,28 +116,28 @@ namespace JcControl
             // This works the same way as ChartHover's add.
             add
             {
-                ChartEventHandler chartEventHandler = this._chartLeave;
-                ChartEventHandler chartEventHandler2;
+                ChartEventHandler current = this._chartLeave;
+                ChartEventHandler expected;
                 do
                 {
-                    chartEventHandler2 = chartEventHandler;
-                    ChartEventHandler value2 = (ChartEventHandler) Delegate.Combine(chartEventHandler2, value);
-                    chartEventHandler = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartLeave, value2, chartEventHandler2);
+                    expected = current;
+                    ChartEventHandler updated = (ChartEventHandler) Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartLeave, updated, expected);
                 }
-                while (chartEventHandler != chartEventHandler2);
+                while (current != expected);
             }
             // This works the same way as ChartHover's remove.
             remove
             {
-                ChartEventHandler chartEventHandler = this._chartLeave;
-                ChartEventHandler chartEventHandler2;
+                ChartEventHandler current = this._chartLeave;
+                ChartEventHandler expected;
                 do
                 {
-                    chartEventHandler2 = chartEventHandler;
-                    ChartEventHandler value2 = (ChartEventHandler) Delegate.Remove(chartEventHandler2, value);
-                    chartEventHandler = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartLeave, value2, chartEventHandler2);
+                    expected = current;
+                    ChartEventHandler updated = (ChartEventHandler) Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange<ChartEventHandler>(ref this._chartLeave, updated, expected);
                 }
-                while (chartEventHandler != chartEventHandler2);
+                while (current != expected);
             }
         }
 
