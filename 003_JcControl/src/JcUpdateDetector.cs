@@ -82,20 +82,20 @@ namespace JcControl
 
             try
             {
-                com.dalsafen.JcCheckVersion c = new com.dalsafen.JcCheckVersion();
+                com.dalsafen.JcCheckVersion service = new com.dalsafen.JcCheckVersion();
 
                 if (!String.IsNullOrEmpty(this.Url))
                 {
-                    c.Url = this.Url;
+                    service.Url = this.Url;
                 }
 
                 // The reply is expected as "version#message#link"; fewer than three parts throws
                 // and ends the check through the catch below.
-                string result = c.CheckVersion(this.Config.BriefProduct, this.Config.Language);
-                string[] tmpList = result.Split('#');
-                string version = tmpList[0];
-                string message = tmpList[1];
-                string link = tmpList[2];
+                string result = service.CheckVersion(this.Config.BriefProduct, this.Config.Language);
+                string[] parts = result.Split('#');
+                string version = parts[0];
+                string message = parts[1];
+                string link = parts[2];
 
                 // Compares numerically, so "1.10" is newer than "1.9"; a version string that
                 // cannot be parsed throws.
