@@ -21,8 +21,8 @@ namespace IPod.IPhoneSupport
 		/// The delegates are held in static fields so the garbage collector cannot reclaim them
 		/// while native code still holds the callbacks registered in Init.
 		/// </summary>
-		private static DeviceNotificationCallback _dnc;
-		private static DeviceRestoreNotificationCallback _drn1, _drn2, _drn3, _drn4;
+		private static DeviceNotificationCallback _notificationCallback;
+		private static DeviceRestoreNotificationCallback _dfuConnectCallback, _recoveryConnectCallback, _dfuDisconnectCallback, _recoveryDisconnectCallback;
 
 		private nint _afc = IntPtr.Zero, _afc2 = IntPtr.Zero;
 		/// <summary>
@@ -92,20 +92,20 @@ namespace IPod.IPhoneSupport
 				throw new Exception("AMSInitialize failed with error " + ret);
 			}
 
-			_dnc = new DeviceNotificationCallback(NotifyCallback);
-			_drn1 = new DeviceRestoreNotificationCallback(DfuConnectCallback);
-			_drn2 = new DeviceRestoreNotificationCallback(RecoveryConnectCallback);
-			_drn3 = new DeviceRestoreNotificationCallback(DfuDisconnectCallback);
-			_drn4 = new DeviceRestoreNotificationCallback(RecoveryDisconnectCallback);
+			_notificationCallback = new DeviceNotificationCallback(NotifyCallback);
+			_dfuConnectCallback = new DeviceRestoreNotificationCallback(DfuConnectCallback);
+			_recoveryConnectCallback = new DeviceRestoreNotificationCallback(RecoveryConnectCallback);
+			_dfuDisconnectCallback = new DeviceRestoreNotificationCallback(DfuDisconnectCallback);
+			_recoveryDisconnectCallback = new DeviceRestoreNotificationCallback(RecoveryDisconnectCallback);
 
 			AMDeviceNotification notification = new AMDeviceNotification();
-			ret = MobileDevice.AMDeviceNotificationSubscribe(_dnc, (uint)0, (uint)0, (uint)0, ref notification);
+			ret = MobileDevice.AMDeviceNotificationSubscribe(_notificationCallback, (uint)0, (uint)0, (uint)0, ref notification);
 			if (ret != 0)
 			{
 				throw new Exception("AMDeviceNotificationSubscribe failed with error " + ret);
 			}
 
-			ret = MobileDevice.AMRestoreRegisterForDeviceNotifications(_drn1,_drn2,_drn3,_drn4 , 0, IntPtr.Zero);
+			ret = MobileDevice.AMRestoreRegisterForDeviceNotifications(_dfuConnectCallback,_recoveryConnectCallback,_dfuDisconnectCallback,_recoveryDisconnectCallback , 0, IntPtr.Zero);
 
 			if (ret != 0)
 			{
