@@ -99,7 +99,7 @@ namespace IPod.IPhoneSupport
 			_recoveryDisconnectCallback = new DeviceRestoreNotificationCallback(RecoveryDisconnectCallback);
 
 			AMDeviceNotification notification = new AMDeviceNotification();
-			ret = MobileDevice.AMDeviceNotificationSubscribe(_notificationCallback, (uint)0, (uint)0, (uint)0, ref notification);
+			ret = MobileDevice.AMDeviceNotificationSubscribe(_notificationCallback, 0, 0, 0, ref notification);
 			if (ret != 0)
 			{
 				throw new Exception("AMDeviceNotificationSubscribe failed with error " + ret);
@@ -493,7 +493,7 @@ namespace IPod.IPhoneSupport
 						break;
 					fs.Write(buf, 0, read);
 					size += read;
-					if (delta > 0 && !OnExportProgress(obj, beginPercent + (double)size / (double)stream.Length * delta))
+					if (delta > 0 && !OnExportProgress(obj, beginPercent + (double)size / stream.Length * delta))
 						return false;
 					Application.DoEvents();
 				}
@@ -542,7 +542,7 @@ namespace IPod.IPhoneSupport
 						break;
 					os.Write(buf, 0, read);
 					size += read;
-					if (delta > 0 && !OnImportProgress(obj, beginPercent + (double)size / (double)stream.Length * delta))
+					if (delta > 0 && !OnImportProgress(obj, beginPercent + (double)size / stream.Length * delta))
 						return false;
 					Application.DoEvents();
 				}
