@@ -620,19 +620,19 @@ namespace IPod.IPhoneSupport
 			if (MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"), ref dir) != 0)
 				return new string[0];
 
-			string d = null;
-			System.Collections.ArrayList l = new System.Collections.ArrayList();
-			MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref d);
-			while (d != null)
+			string name = null;
+			System.Collections.ArrayList names = new System.Collections.ArrayList();
+			MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref name);
+			while (name != null)
 			{
-				if (d != "." && d != ".." && this.IsDirectory(this.FullPath(fullpath, d)))
-					l.Add(d);
+				if (name != "." && name != ".." && this.IsDirectory(this.FullPath(fullpath, name)))
+					names.Add(name);
 
-				MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref d);
+				MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref name);
 			}
 			MobileDevice.AFCDirectoryClose(_afcHandle, dir);
 
-			return (string[])l.ToArray(typeof(string));
+			return (string[])names.ToArray(typeof(string));
 		}
 
 		/// <summary>
@@ -649,19 +649,19 @@ namespace IPod.IPhoneSupport
 				return new string[0];
 			}
 
-			string d = null;
-			System.Collections.ArrayList l = new System.Collections.ArrayList();
-			MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref d);
-			while (d != null)
+			string name = null;
+			System.Collections.ArrayList names = new System.Collections.ArrayList();
+			MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref name);
+			while (name != null)
 			{
-				if (d != "." && d != ".." && !this.IsDirectory(this.FullPath(fullpath, d)))
-					l.Add(d);
+				if (name != "." && name != ".." && !this.IsDirectory(this.FullPath(fullpath, name)))
+					names.Add(name);
 
-				MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref d);
+				MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref name);
 			}
 			MobileDevice.AFCDirectoryClose(_afcHandle, dir);
 
-			return (string[])l.ToArray(typeof(string));
+			return (string[])names.ToArray(typeof(string));
 		}
 
 		/// <summary>
@@ -676,16 +676,16 @@ namespace IPod.IPhoneSupport
 			if (MobileDevice.AFCDirectoryOpen(_afcHandle, System.Text.Encoding.UTF8.GetBytes(fullpath + "\0"), ref dir) != 0)
 				return list;
 
-			string d = null;
-			MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref d);
-			while (d != null)
+			string name = null;
+			MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref name);
+			while (name != null)
 			{
 				Application.DoEvents();
-				if (d != "." && d != "..")
+				if (name != "." && name != "..")
 				{
 					FileInfo fi = new FileInfo();
-					fi.Name = d;
-					fi.FullPath = this.FullPath(fullpath, d);
+					fi.Name = name;
+					fi.FullPath = this.FullPath(fullpath, name);
 					FileType type;
 					ulong size;
 					this.GetFileInfo(fi.FullPath, out size, out type);
@@ -694,7 +694,7 @@ namespace IPod.IPhoneSupport
 
 					list.Add(fi);
 				}
-				MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref d);
+				MobileDevice.AFCDirectoryRead(_afcHandle, dir, ref name);
 			}
 			MobileDevice.AFCDirectoryClose(_afcHandle, dir);
 			return list;
@@ -998,38 +998,38 @@ namespace IPod.IPhoneSupport
 		/// </summary>
 		public override void TakeSnapshot(string parentDir, string snapshotName, bool includeContacts, bool includeMessages)
 		{
-			string str1 = Path.Combine(parentDir, this.SerialNumber);
-			Directory.CreateDirectory(str1);
-			this.SaveInfo(str1);
-			str1 = Path.Combine(str1, snapshotName);
-			Directory.CreateDirectory(str1);
+			string dir = Path.Combine(parentDir, this.SerialNumber);
+			Directory.CreateDirectory(dir);
+			this.SaveInfo(dir);
+			dir = Path.Combine(dir, snapshotName);
+			Directory.CreateDirectory(dir);
 			try
 			{
-				this.SaveSnapshotInfo(str1);
+				this.SaveSnapshotInfo(dir);
 				if (includeContacts && this.IsSupportAddressBook())
 				{
 					if (this.JailBreak)
 					{
 						if (!string.IsNullOrEmpty(this.PhoneNumberTemplatesPListPath))
-							this.CopyOut(this.PhoneNumberTemplatesPListPath, Path.Combine(str1, IPhoneDevice.PhoneNumberTemplatesPListFile), false);
+							this.CopyOut(this.PhoneNumberTemplatesPListPath, Path.Combine(dir, IPhoneDevice.PhoneNumberTemplatesPListFile), false);
 						if (!string.IsNullOrEmpty(this.AddressBookDatabase.PeoplePickerPListPath))
-							this.CopyOut(this.AddressBookDatabase.PeoplePickerPListPath, Path.Combine(str1, IPhoneDevice.PeoplePickerPListFile), false);
+							this.CopyOut(this.AddressBookDatabase.PeoplePickerPListPath, Path.Combine(dir, IPhoneDevice.PeoplePickerPListFile), false);
 						if (!string.IsNullOrEmpty(this.AddressBookDatabase.AddressBookDbPath))
-							this.CopyOutSqlite(this.AddressBookDatabase.AddressBookDbPath, Path.Combine(str1, IPhoneDevice.AddressBookDbFile), false);
+							this.CopyOutSqlite(this.AddressBookDatabase.AddressBookDbPath, Path.Combine(dir, IPhoneDevice.AddressBookDbFile), false);
 						// The images database is optional and is copied only when it exists.
 						if (!string.IsNullOrEmpty(this.AddressBookDatabase.AddressBookImagesDbPath) && this.FileExists(this.AddressBookDatabase.AddressBookImagesDbPath))
-							this.CopyOutSqlite(this.AddressBookDatabase.AddressBookImagesDbPath, Path.Combine(str1, IPhoneDevice.AddressBookImagesDbFile), false);
+							this.CopyOutSqlite(this.AddressBookDatabase.AddressBookImagesDbPath, Path.Combine(dir, IPhoneDevice.AddressBookImagesDbFile), false);
 					}
 					else
 					{
 						if (!string.IsNullOrEmpty(this.PhoneNumberTemplatesPListPath))
-							File.Copy(this.PhoneNumberTemplatesPListPath, Path.Combine(str1, IPhoneDevice.PhoneNumberTemplatesPListFile), false);
+							File.Copy(this.PhoneNumberTemplatesPListPath, Path.Combine(dir, IPhoneDevice.PhoneNumberTemplatesPListFile), false);
 						if (!string.IsNullOrEmpty(this.AddressBookDatabase.PeoplePickerPListPath))
-							File.Copy(this.AddressBookDatabase.PeoplePickerPListPath, Path.Combine(str1, IPhoneDevice.PeoplePickerPListFile), false);
+							File.Copy(this.AddressBookDatabase.PeoplePickerPListPath, Path.Combine(dir, IPhoneDevice.PeoplePickerPListFile), false);
 						if (!string.IsNullOrEmpty(this.AddressBookDatabase.AddressBookDbPath))
-							File.Copy(this.AddressBookDatabase.AddressBookDbPath, Path.Combine(str1, IPhoneDevice.AddressBookDbFile), false);
+							File.Copy(this.AddressBookDatabase.AddressBookDbPath, Path.Combine(dir, IPhoneDevice.AddressBookDbFile), false);
 						if (!string.IsNullOrEmpty(this.AddressBookDatabase.AddressBookImagesDbPath) && File.Exists(this.AddressBookDatabase.AddressBookImagesDbPath))
-							File.Copy(this.AddressBookDatabase.AddressBookImagesDbPath, Path.Combine(str1, IPhoneDevice.AddressBookImagesDbFile), false);
+							File.Copy(this.AddressBookDatabase.AddressBookImagesDbPath, Path.Combine(dir, IPhoneDevice.AddressBookImagesDbFile), false);
 					}
 				}
 				if (includeMessages && this.IsSupportMessage())
@@ -1037,18 +1037,18 @@ namespace IPod.IPhoneSupport
 					if (this.JailBreak)
 					{
 						if (!string.IsNullOrEmpty(this.MessageDatabase.SmsDbPath))
-							this.CopyOutSqlite(this.MessageDatabase.SmsDbPath, Path.Combine(str1, IPhoneDevice.SmsDbFile), false);
+							this.CopyOutSqlite(this.MessageDatabase.SmsDbPath, Path.Combine(dir, IPhoneDevice.SmsDbFile), false);
 					}
 					else
 					{
 						if (!string.IsNullOrEmpty(this.MessageDatabase.SmsDbPath))
-							File.Copy(this.MessageDatabase.SmsDbPath, Path.Combine(str1, IPhoneDevice.SmsDbFile), false);
+							File.Copy(this.MessageDatabase.SmsDbPath, Path.Combine(dir, IPhoneDevice.SmsDbFile), false);
 					}
 				}
 			}
 			catch
 			{
-				Directory.Delete(str1, true);
+				Directory.Delete(dir, true);
 				throw;
 			}
 		}
