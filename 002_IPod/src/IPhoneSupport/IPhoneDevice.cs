@@ -440,7 +440,6 @@ namespace IPod.IPhoneSupport
 		
 		public override void CreateFile(string path)
 		{
-			string fullpath = this.FullPath(_currentDirectory, path);
 			using (Stream stream = OpenWrite(path))
 			{
 			}
