@@ -86,8 +86,7 @@ namespace IPod.IPhoneSupport {
 			uint unused3, ref AMDeviceNotification notification)
 		{
 			IntPtr notification_ptr = IntPtr.Zero;
-			int return_value = AMDeviceNotificationSubscribe(callback, unused1, unused2, unused3, ref notification_ptr);
-			return return_value;
+			return AMDeviceNotificationSubscribe(callback, unused1, unused2, unused3, ref notification_ptr);
 		}
 
 		[DllImport(DllPath, CallingConvention=CallingConvention.Cdecl)]
