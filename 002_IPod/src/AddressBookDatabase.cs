@@ -396,28 +396,28 @@ namespace IPod
                     File.Delete(temp);
                     if (dict != null)
                     {
-                        foreach (string k in dict.Keys)
+                        foreach (string region in dict.Keys)
                         {
-                            List<object> l1 = dict[k] as List<object>;
-                            if (l1 != null)
+                            List<object> entries = dict[region] as List<object>;
+                            if (entries != null)
                             {
-                                List<PhoneNumberTemplate> list = new List<PhoneNumberTemplate>();
-                                foreach (List<object> l2 in l1)
+                                List<PhoneNumberTemplate> templates = new List<PhoneNumberTemplate>();
+                                foreach (List<object> fields in entries)
                                 {
                                     // Entries with fewer than five elements are skipped. The last
                                     // two elements must be boxed ints, or the cast throws.
-                                    if (l2 != null && l2.Count >= 5)
+                                    if (fields != null && fields.Count >= 5)
                                     {
                                         PhoneNumberTemplate template = new PhoneNumberTemplate();
-                                        template.InternationalCode = l2[0] as string;
-                                        template.InternationalPrefix = l2[1] as string;
-                                        template.CityPrefix = l2[2] as string;
-                                        template.CityCodeLength = (int)l2[3];
-                                        template.NumberLength = (int)l2[4];
-                                        list.Add(template);
+                                        template.InternationalCode = fields[0] as string;
+                                        template.InternationalPrefix = fields[1] as string;
+                                        template.CityPrefix = fields[2] as string;
+                                        template.CityCodeLength = (int)fields[3];
+                                        template.NumberLength = (int)fields[4];
+                                        templates.Add(template);
                                     }
                                 }
-                                _phoneNumberTemplates.Add(k, list);
+                                _phoneNumberTemplates.Add(region, templates);
                             }
                         }
                     }
