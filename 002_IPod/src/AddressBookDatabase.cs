@@ -839,7 +839,7 @@ namespace IPod
         public bool ExportContacts(string parentDir, List<Person> persons, int limit, ExportResult result)
         {
             int count = persons.Count;
-            double index = 0f;
+            double index = 0;
             Directory.CreateDirectory(parentDir);
             foreach (Person p in persons)
             {
@@ -871,7 +871,7 @@ namespace IPod
         public bool ExportGroups(string parentDir, List<Group> groups, int limit, ExportResult result)
         {
             int count = GetContactsCount(groups);
-            double index = 0f;
+            double index = 0;
             foreach (Group g in groups)
             {
                 if (!ExportGroup(g, parentDir, result, ref index, limit, count))
@@ -995,7 +995,7 @@ namespace IPod
             _outlookApplication = null;
             _outlookContactsFolder = null;
             int count = persons.Count;
-            double index = 0f;
+            double index = 0;
             foreach (Person p in persons)
             {
                 if (limit != -1 && index >= limit)
@@ -1027,7 +1027,7 @@ namespace IPod
             _outlookApplication = null;
             _outlookContactsFolder = null;
             int count = GetContactsCount(groups);
-            double index = 0f;
+            double index = 0;
             foreach (Group g in groups)
             {
                 if (!ExportGroup(g, OutlookContactsFolder, result, ref index, limit, count))
