@@ -1313,8 +1313,7 @@ namespace IPod
                             // parse are skipped, and the next anniversary value is tried.
                             if (double.TryParse(mv.Value, NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out timestamp))
                             {
-                                DateTime dateTime = Utility.SqliteTimestampToDateTime(timestamp);
-                                contact.Anniversary = dateTime;
+                                contact.Anniversary = Utility.SqliteTimestampToDateTime(timestamp);
                                 hasAnniversary = true;
                             }
                         }
