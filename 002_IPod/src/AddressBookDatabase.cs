@@ -396,28 +396,28 @@ namespace IPod
                     File.Delete(temp);
                     if (dict != null)
                     {
-                        foreach (string k in dict.Keys)
+                        foreach (string region in dict.Keys)
                         {
-                            List<object> l1 = dict[k] as List<object>;
-                            if (l1 != null)
+                            List<object> entries = dict[region] as List<object>;
+                            if (entries != null)
                             {
-                                List<PhoneNumberTemplate> list = new List<PhoneNumberTemplate>();
-                                foreach (List<object> l2 in l1)
+                                List<PhoneNumberTemplate> templates = new List<PhoneNumberTemplate>();
+                                foreach (List<object> fields in entries)
                                 {
                                     // Entries with fewer than five elements are skipped. The last
                                     // two elements must be boxed ints, or the cast throws.
-                                    if (l2 != null && l2.Count >= 5)
+                                    if (fields != null && fields.Count >= 5)
                                     {
                                         PhoneNumberTemplate template = new PhoneNumberTemplate();
-                                        template.InternationalCode = l2[0] as string;
-                                        template.InternationalPrefix = l2[1] as string;
-                                        template.CityPrefix = l2[2] as string;
-                                        template.CityCodeLength = (int)l2[3];
-                                        template.NumberLength = (int)l2[4];
-                                        list.Add(template);
+                                        template.InternationalCode = fields[0] as string;
+                                        template.InternationalPrefix = fields[1] as string;
+                                        template.CityPrefix = fields[2] as string;
+                                        template.CityCodeLength = (int)fields[3];
+                                        template.NumberLength = (int)fields[4];
+                                        templates.Add(template);
                                     }
                                 }
-                                _phoneNumberTemplates.Add(k, list);
+                                _phoneNumberTemplates.Add(region, templates);
                             }
                         }
                     }
@@ -839,7 +839,7 @@ namespace IPod
         public bool ExportContacts(string parentDir, List<Person> persons, int limit, ExportResult result)
         {
             int count = persons.Count;
-            double index = 0f;
+            double index = 0;
             Directory.CreateDirectory(parentDir);
             foreach (Person p in persons)
             {
@@ -871,7 +871,7 @@ namespace IPod
         public bool ExportGroups(string parentDir, List<Group> groups, int limit, ExportResult result)
         {
             int count = GetContactsCount(groups);
-            double index = 0f;
+            double index = 0;
             foreach (Group g in groups)
             {
                 if (!ExportGroup(g, parentDir, result, ref index, limit, count))
@@ -995,7 +995,7 @@ namespace IPod
             _outlookApplication = null;
             _outlookContactsFolder = null;
             int count = persons.Count;
-            double index = 0f;
+            double index = 0;
             foreach (Person p in persons)
             {
                 if (limit != -1 && index >= limit)
@@ -1027,7 +1027,7 @@ namespace IPod
             _outlookApplication = null;
             _outlookContactsFolder = null;
             int count = GetContactsCount(groups);
-            double index = 0f;
+            double index = 0;
             foreach (Group g in groups)
             {
                 if (!ExportGroup(g, OutlookContactsFolder, result, ref index, limit, count))
@@ -1313,8 +1313,7 @@ namespace IPod
                             // parse are skipped, and the next anniversary value is tried.
                             if (double.TryParse(mv.Value, NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out timestamp))
                             {
-                                DateTime dateTime = Utility.SqliteTimestampToDateTime(timestamp);
-                                contact.Anniversary = dateTime;
+                                contact.Anniversary = Utility.SqliteTimestampToDateTime(timestamp);
                                 hasAnniversary = true;
                             }
                         }
